@@ -1,0 +1,9 @@
+using System.Runtime.Serialization;
+
+namespace Rendario.Applications.Perseus.Project
+{
+    [DataContract(IsReference = true)]
+    public class PyramidUpdatedJob : PyramidUpdateJob
+    {
+    }
+}

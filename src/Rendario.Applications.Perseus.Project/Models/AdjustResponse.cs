@@ -1,0 +1,11 @@
+namespace Rendario.Applications.Perseus.Project
+{
+    public enum AdjustResponse
+    {
+        None,
+        Repeat,
+        Skip,
+        Continue,
+        Abort
+    }
+}
