@@ -18,7 +18,7 @@ namespace Rendario.Applications.Perseus.Project {
 
 	public static class TransformHistoryExtensions {
 		public static System.Windows.Media.Matrix Aggregate(this IList<TransformData> self) {
-			var transform = new System.Windows.Media.Matrix();
+			var transform = System.Windows.Media.Matrix.Identity;
 			foreach (var td in self) {
 				var mat = td.Transform;
 				transform.Append(mat);
@@ -81,7 +81,7 @@ namespace Rendario.Applications.Perseus.Project {
 				if (matrixValuesD == null) {
 					matrixValuesD = new double[] { matrixValues[0], matrixValues[1], matrixValues[2], matrixValues[3], matrixValues[4], matrixValues[5] };
 				}
-				transform = new Matrix(matrixValues[0], matrixValues[1], matrixValues[2], matrixValues[3], matrixValues[4], matrixValues[5]);
+				transform = new Matrix(matrixValuesD[0], matrixValuesD[1], matrixValuesD[2], matrixValuesD[3], matrixValuesD[4], matrixValuesD[5]);
 			}
 		}
 
@@ -125,7 +125,7 @@ namespace Rendario.Applications.Perseus.Project {
 		}
 
 		public static Matrix CreateMatrix(IList<PointMapping> points) {
-			var transform = new Matrix();
+			var transform = Matrix.Identity;
 			if (points.Count == 1) {
 				// Identity matrix with translation
 				transform.Translate(points[0].MicroscopeD.X - points[0].ReferenceD.X, points[0].MicroscopeD.Y - points[0].ReferenceD.Y);

@@ -7,6 +7,7 @@ using Maps.Common.Extensions;
 using Maps.Common.Types;
 using Maps.Plugins.Interfaces.VectorGraphics;
 using Maps.UsageTracking;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Rendario.Applications.Perseus.Project.VectorGraphics {
 	/// <summary>

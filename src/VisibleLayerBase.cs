@@ -26,6 +26,7 @@ using Rendario.Applications.Perseus.Project.Properties;
 using Maps.Common.Extensions;
 using Maps.Common.Types;
 using Maps.Common.Utils;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Rendario.Applications.Perseus.Project {
 	[DataContract(IsReference = true), DebuggerDisplay("{DisplayName}")]

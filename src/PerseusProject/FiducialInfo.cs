@@ -12,6 +12,8 @@ using Maps.Plugins.Interfaces.Services;
 using Maps.Plugins.DataTypes;
 
 using Definition = Rendario.Applications.Perseus.HolderManager.Definition;
+using Length = Rendario.Types.Length;
+using Angle = Rendario.Common.Quantities.Angle;
 
 namespace Rendario.Applications.Perseus.Project
 {  

@@ -15,6 +15,7 @@ using Rendario.Types;
 
 using Angle = Rendario.Common.Quantities.Angle;
 using Length = Rendario.Common.Quantities.Length;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Rendario.Applications.Perseus.Project
 {

@@ -1,6 +1,7 @@
 using Rendario.Stitching.Types;
 using Rendario.Types;
 using Rendario.Applications.Perseus.Base.Types;
+using Length = Rendario.Types.Length;
 
 namespace Rendario.Applications.Perseus.Project
 {

@@ -19,6 +19,7 @@ using System.Runtime.Serialization;
 using System.Threading;
 using System.Windows;
 using System.Windows.Media;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Rendario.Applications.Perseus.Project
 {

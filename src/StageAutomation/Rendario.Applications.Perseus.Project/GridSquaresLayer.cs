@@ -14,6 +14,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Windows;
 using System.Windows.Media;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Rendario.Applications.Perseus.Project
 {

@@ -22,6 +22,7 @@ using Angle = Rendario.Common.Quantities.Angle;
 using Length = Rendario.Common.Quantities.Length;
 using Rendario.Types;
 using Point = System.Windows.Point;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Rendario.Applications.Perseus.Project
 {

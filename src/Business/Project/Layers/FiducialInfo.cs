@@ -8,6 +8,7 @@ using Rendario.Common.Quantities;
 using Rendario.Types;
 using Maps.Rendering.Common;
 using Perseus.Common;
+using Angle = Rendario.Common.Quantities.Angle;
 
 namespace Rendario.Applications.Perseus.Project
 {

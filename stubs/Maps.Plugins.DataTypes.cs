@@ -1,0 +1,64 @@
+// Stand-in for Maps.Plugins.DataTypes (the plugin interface's value types): the length, angle and position
+// values that cross the plugin boundary, and the permissions a layer grants.
+using System;
+
+namespace Maps.Plugins.DataTypes
+{
+    /// <summary>A length in metres.</summary>
+    public struct LengthValue
+    {
+        internal LengthValue(double meters)
+        {
+            Meters = meters;
+        }
+
+        internal double Meters { get; }
+    }
+
+    /// <summary>An angle in degrees.</summary>
+    public struct AngleValue
+    {
+        internal AngleValue(double degrees)
+        {
+            Degrees = degrees;
+        }
+
+        internal double Degrees { get; }
+    }
+
+    public struct PositionValue
+    {
+        internal PositionValue(LengthValue x, LengthValue y, LengthValue z)
+        {
+            X = x;
+            Y = y;
+            Z = z;
+        }
+
+        internal LengthValue X { get; }
+
+        internal LengthValue Y { get; }
+
+        internal LengthValue Z { get; }
+    }
+
+    /// <summary>What a user may do with a layer. Names from several versions of the interface that mean the same stand for the same flag.</summary>
+    [Flags]
+    public enum LayerPermission
+    {
+        None = 0,
+        Move = 1,
+        DragMove = Move,
+        Resize = 2,
+        DragResize = Resize,
+        Rotate = 4,
+        UserRotationRelay = Rotate,
+        Visible = 8,
+        VisibilityAllowed = Visible,
+        ContentAllowed = 16,
+        RenamingAllowed = 32,
+        DeletionAllowed = 64,
+        NotSelectable = 128,
+        All = Move | Resize | Rotate | Visible | ContentAllowed | RenamingAllowed | DeletionAllowed
+    }
+}
