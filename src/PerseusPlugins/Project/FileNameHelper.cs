@@ -11,7 +11,7 @@ namespace Rendario.Applications.Perseus.Project
             errorMessage = string.Empty;
             string trimmedName = fileName.Trim();
             if (string.IsNullOrEmpty(trimmedName))
-                errorMessage = "Display Name cannot be empty";
+                errorMessage = string.Format("{0} cannot be empty", fieldName);
             if (Path.GetInvalidFileNameChars()
                 .Any(x => trimmedName.Contains(x.ToString())))
                 errorMessage = string.Format(@"{0} cannot contain any of these characters: {1}",

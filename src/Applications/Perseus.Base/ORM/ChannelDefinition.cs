@@ -521,6 +521,8 @@ namespace Rendario.Applications.Perseus.Project
 		{
 			this.groupGuid = other.groupGuid;
 			this.displayName = other.displayName;
+			this.displayNameLocked = other.displayNameLocked;
+			this.lutName = other.lutName;
 			this.displayOrder = other.displayOrder;
 			this.displayColor = other.displayColor;
 			this.intensityColor = other.intensityColor;

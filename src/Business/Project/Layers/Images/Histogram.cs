@@ -277,7 +277,7 @@ namespace Rendario.Applications.Perseus.Project
                 remainingPixels -= this.bins[i];
                 if (remainingPixels < 0)
                 {
-                    return (ushort)(MinPixelIntensity + (i * (MaxPixelIntensity - MinPixelIntensity)) / ((this.numBins) > 1 ? (this.numBins - 1) : 1));
+                    return (ushort)(MinPixelIntensity + (i * (long)(MaxPixelIntensity - MinPixelIntensity)) / ((this.numBins) > 1 ? (this.numBins - 1) : 1));
                 }
             }
             return this.MaxPixelIntensity;
@@ -293,8 +293,7 @@ namespace Rendario.Applications.Perseus.Project
                 if (remainingPixels < 0)
                 {
                     //make sure PixelMax is not less than PixelMin
-                    i = Math.Max(i, GetPixelMin(blackTailPercent) + 1);
-                    return (ushort)(MinPixelIntensity + (i * (MaxPixelIntensity - MinPixelIntensity)) / (this.numBins - 1));
+                    return (ushort)Math.Max(MinPixelIntensity + (i * (long)(MaxPixelIntensity - MinPixelIntensity)) / (this.numBins - 1), GetPixelMin(blackTailPercent) + 1);
                 }
             }
             return this.MinPixelIntensity;

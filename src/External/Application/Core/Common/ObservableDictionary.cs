@@ -78,6 +78,7 @@ namespace Rendario.Applications.Perseus.Project
 
     public bool Remove( TKey key )
     {
+      if( !myDictionary.ContainsKey( key ) ) return false;
       KeyValuePair<TKey, TValue> tmp;
       tmp = new KeyValuePair<TKey, TValue>( key, myDictionary[key] );
       bool ret = myDictionary.Remove( key );
