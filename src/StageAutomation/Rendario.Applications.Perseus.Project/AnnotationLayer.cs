@@ -1,7 +1,6 @@
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Project.VectorGraphics;
 using Rendario.Applications.SAL;
-using Rendario.Imaging.RawImage;
 using Rendario.Types;
 using Maps.Common;
 using Maps.Common.Extensions;
@@ -82,7 +81,7 @@ namespace Rendario.Applications.Perseus.Project
 
 		private void Initialize()
 		{
-			acquisitionParameters = new ObservableDictionary<string, object>();
+			acquisitionParameters = acquisitionParameters ?? new ObservableDictionary<string, object>();
 			acquisitionParameters.CollectionChanged += acquisitionParameters_CollectionChanged;
 			foreach (var kvp in acquisitionParameters)
 			{

@@ -1,7 +1,5 @@
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.SAL;
-using Rendario.Applications.SAL.Extensions;
-using Rendario.Imaging.RawImage;
 using Rendario.Types;
 using Maps.Common.Extensions;
 using Maps.Common.Types;
@@ -164,7 +162,7 @@ namespace Rendario.Applications.Perseus.Project
 			{
 
 				var points = new List<Point>();
-				var matrix = new System.Windows.Media.Matrix();
+				var matrix = System.Windows.Media.Matrix.Identity;
 				matrix.RotateAt(-LayerRotation.GetValue(AngleUnit.Degrees), this.parentCenter.X.RawValue, this.parentCenter.Y.RawValue);
 				matrix.RotateAt(-StagePosition.R.ToBaseType().Degrees, StagePosition.X.ToBaseType().Meters, StagePosition.Y.ToBaseType().Meters);
 

@@ -17,7 +17,6 @@ using Rendario.Common.Types;
 using Maps.Common.Types;
 using Maps.Plugins.DataTypes;
 using Maps.Plugins.Interfaces;
-using Maps.Plugins.Interfaces.Implementation;
 using Angle = Rendario.Common.Quantities.Angle;
 using Length = Rendario.Common.Quantities.Length;
 using Rendario.Types;
