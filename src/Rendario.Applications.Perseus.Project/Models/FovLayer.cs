@@ -2,7 +2,6 @@ using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.SAL;
 using Rendario.Types;
 using Maps.Common.Extensions;
-using Maps.Common.Services.Serialization;
 using Maps.Common.Types;
 using Maps.Plugins.DataTypes;
 using System.Runtime.Serialization;

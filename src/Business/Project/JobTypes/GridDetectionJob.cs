@@ -2,21 +2,12 @@ using System.ComponentModel;
 using System.Linq;
 using System.Runtime.Serialization;
 using Rendario.Applications.SAL;
-using Rendario.Common.Instrument.Manager.Shared;
-using Rendario.Common.MicroscopeImaging;
-using Rendario.Base.Shared.BasicTypes;
-using Rendario.Common.ServiceObject;
 using Rendario.Applications.Perseus.Project.Properties;
-using Rendario.Base.Shared.Serialization;
 using Rendario.Types;
-using Maps.Common.ExceptionHandling;
 using Maps.Common.PerseusBase;
 using Maps.Common.Services;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.Interfaces.Services.JobControl;
-using Perseus.Common.ServiceObject;
-using Perseus.Common.ServiceObject.Types;
-using Perseus.Common.ServiceObject.Types.UiProxies;
 
 namespace Rendario.Applications.Perseus.Project
 {
@@ -67,7 +58,7 @@ namespace Rendario.Applications.Perseus.Project
 
         private void TileLayer_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(TileData.AcquisitionProgress) ||
+            if (e.PropertyName == nameof(TileLayer.AcquisitionProgress) ||
                 e.PropertyName == nameof(TileLayer.Columns) ||
                 e.PropertyName == nameof(TileLayer.Rows))
             {

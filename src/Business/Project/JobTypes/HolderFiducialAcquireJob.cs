@@ -2,14 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Runtime.Serialization;
-using Rendario.Base.Shared.BasicTypes;
-using Maps.Common.ExceptionHandling;
 using Maps.Common.PerseusBase;
-using Maps.Rendering.Common;
-using Perseus.Common.ServiceObject;
-using Perseus.Common.ServiceObject.Types;
-using Perseus.Common.ServiceObject.Types.UiProxies;
-using Rendario.Applications.Perseus.HolderManager.Common;
 
 namespace Rendario.Applications.Perseus.Project
 {

@@ -1,5 +1,4 @@
 using Maps.Common;
-using Maps.FileIO;
 using Maps.Common.PerseusBase;
 using System;
 using System.ComponentModel;
