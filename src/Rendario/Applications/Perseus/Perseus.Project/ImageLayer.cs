@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.Serialization;
-using Rendario.Applications.Perseus.Base.Interfaces.Extensions;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.SAL;
 using Rendario.Common.Quantities;

@@ -7,8 +7,6 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Windows;
 using Rendario.Applications.Perseus.Base.Types;
-using Rendario.Applications.Perseus.Interfaces;
-using Rendario.Applications.Perseus.Interfaces.Services;
 using Rendario.Applications.SAL;
 using Rendario.Common.Quantities;
 using Rendario.Imaging.IO;

@@ -1,4 +1,3 @@
-using Rendario.Applications.Perseus.Base.Interfaces.Extensions;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.SAL;
 using Rendario.Common.Quantities;
@@ -9,7 +8,6 @@ using Maps.Common;
 using Maps.Common.Extensions;
 using Maps.Common.LargeImage;
 using Maps.Common.Utils;
-using Maps.LoggingService;
 using Maps.Plugins.DataTypes;
 using System;
 using System.Drawing;
@@ -18,6 +16,7 @@ using System.IO;
 using System.Runtime.Serialization;
 using System.Threading;
 using Length = Rendario.Types.Length;
+using Position = Rendario.Applications.SAL.Position;
 
 namespace Rendario.Applications.Perseus.Project
 {
