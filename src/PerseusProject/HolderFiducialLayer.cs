@@ -2,7 +2,6 @@ using System.Runtime.Serialization;
 using System.Collections.Generic;
 
 using Maps.Plugins.DataTypes;
-using Rendario.Imaging.RIPL;
 
 namespace Rendario.Applications.Perseus.Project
 {

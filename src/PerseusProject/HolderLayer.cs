@@ -14,7 +14,6 @@ using Maps.Common.Various;
 using Maps.Common.Services;
 
 using Rendario.Applications.SAL;
-using Rendario.Applications.Common;
 using Rendario.Applications.Perseus.HolderManager;
 
 using Rendario.Common.Quantities;
@@ -259,7 +258,7 @@ namespace Rendario.Applications.Perseus.Project
             {
                 if (this.InitialOffset != null)
                 {
-                    Matrix matPosition = new Matrix();
+                    Matrix matPosition = Matrix.Identity;
                     matPosition.Translate(this.InitialOffset.Value.X.GetValue(SIPrefix.NoPrefix),
                                           this.InitialOffset.Value.Y.GetValue(SIPrefix.NoPrefix));
                     if (this.InitialOffset.Value.HasR)
@@ -269,8 +268,8 @@ namespace Rendario.Applications.Perseus.Project
 
                     this.InitialOffsetMatrix = matPosition;
 
-                    Matrix matPre = new Matrix();
-                    Matrix matPost = new Matrix();
+                    Matrix matPre = Matrix.Identity;
+                    Matrix matPost = Matrix.Identity;
                     if (this.InitialOffset.Value.HasR)
                     {
                         matPre.RotatePrepend(-this.InitialOffset.Value.R.GetValue(AngleUnit.Degrees));
@@ -279,8 +278,7 @@ namespace Rendario.Applications.Perseus.Project
 
                     for (int indx = 0; indx < this.HolderOutline.TransformHistory.Count; indx++)
                     {
-                        this.HolderOutline.TransformHistory[indx].Transform.Prepend(matPre);
-                        this.HolderOutline.TransformHistory[indx].Transform.Append(matPost);
+                        this.HolderOutline.TransformHistory[indx].UpdateTransform(matPre * this.HolderOutline.TransformHistory[indx].Transform * matPost);
                     }
 
                     this.HolderOutline.Initialize(this.InitialOffsetMatrix);
@@ -440,7 +438,7 @@ namespace Rendario.Applications.Perseus.Project
 
             Point[] points = new Point[] { new Point(location.X.GetValue(LinearUnit.Meters), location.Y.GetValue(LinearUnit.Meters)) };
 
-            Matrix matR = new Matrix();
+            Matrix matR = Matrix.Identity;
             Angle angleRet = angle - this.HolderOutline.StagePosition.GetRotation().ToQuantity();
             matR.Rotate(angleRet.GetValue(AngleUnit.Degrees));
             matR.Transform(points);
@@ -550,7 +548,7 @@ namespace Rendario.Applications.Perseus.Project
                 return matInitial;
             }
 
-            return new Matrix();
+            return Matrix.Identity;
         }
 
         private void fiducialInfo_FiducialChanged(object sender, System.EventArgs e)

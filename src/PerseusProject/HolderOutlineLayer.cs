@@ -10,7 +10,6 @@ using Rendario.Applications.Perseus.HolderManager;
 using Rendario.Applications.SAL;
 using Rendario.Common.Quantities;
 using Rendario.Common.Types;
-using Rendario.Imaging.RIPL;
 using Rendario.Types;
 
 using Angle = Rendario.Common.Quantities.Angle;

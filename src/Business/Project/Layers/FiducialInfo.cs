@@ -3,11 +3,8 @@ using System.Runtime.Serialization;
 using System.Windows;
 using Rendario.Applications.Perseus.Project.Properties;
 using Rendario.Applications.SAL;
-using Rendario.Base.Shared.BasicTypes;
 using Rendario.Common.Quantities;
 using Rendario.Types;
-using Maps.Rendering.Common;
-using Perseus.Common;
 using Angle = Rendario.Common.Quantities.Angle;
 
 namespace Rendario.Applications.Perseus.Project
