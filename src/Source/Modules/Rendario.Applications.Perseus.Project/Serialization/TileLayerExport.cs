@@ -1,9 +1,7 @@
 using System;
-using Rendario.Applications.Perseus.ProjectLayout;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Types;
 using Maps.Common.Extensions;
-using Maps.Logging;
 using Maps.Plugins.Interfaces;
 using Maps.Plugins.DataTypes;
 using Rendario.Common;

@@ -24,7 +24,7 @@ namespace Rendario.Applications.Perseus.Project
         [DataMember(Order = 1)]
         public Position? Position { get; set; }
 
-        LengthValue IPlaneInfo.PlaneDepth 
+        public LengthValue PlaneDepth 
         {
              get => (Depth ?? Length.Empty).ToPluginType(); 
              set { Depth = value.ToBaseType(); } 

@@ -1,4 +1,3 @@
-using Rendario.Applications.Perseus.ProjectLayout;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

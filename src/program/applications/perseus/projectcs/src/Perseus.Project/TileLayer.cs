@@ -12,8 +12,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using Rendario.Applications.Perseus.Base.Interfaces;
-using Rendario.Applications.Perseus.Base.Interfaces.Extensions;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Project.Properties;
 using Rendario.Applications.SAL;
@@ -304,7 +302,7 @@ namespace Rendario.Applications.Perseus.Project
             Initialize();
             RehydrateTiles();
 
-            if (IsGeneratedLayer)
+            if (IsMIPLayer)
                 IsGeneratedLayer = true;
 
             if (LayerRotation == null)
@@ -959,7 +957,7 @@ namespace Rendario.Applications.Perseus.Project
                     {
                         currentMask = new TileLayerMask(this);
 
-                        var size = StagePositioning.GetTotalSize(value, TileVfw, OverlapHorizontal);
+                        var size = StagePositioning.GetTotalSize(value, TileVfw, OverlapVertical);
                         currentMask.SetTotalHeight(size);
                     }
 
@@ -1009,7 +1007,7 @@ namespace Rendario.Applications.Perseus.Project
                     {
                         for (int i = prevPlanes - 1; i >= planes; i--)
                         {
-                            planeInfos.Remove(i);
+                            planeInfos.Remove(i + FirstPlaneIndex);
                         }
                     }
 
@@ -2140,7 +2138,7 @@ namespace Rendario.Applications.Perseus.Project
 
             var rectPoints = new[] { upperLeft, lowerLeft, lowerRight, upperRight };
 
-            var rotateMatrix = new Matrix();
+            var rotateMatrix = Matrix.Identity;
             rotateMatrix.RotateAt(LayerRotation.GetValue(AngleUnit.Degrees),
                 tileArea.X.GetValue(defaultUnit),
                 tileArea.Y.GetValue(defaultUnit));
@@ -3375,7 +3373,7 @@ namespace Rendario.Applications.Perseus.Project
         {
             if (polygonMask != null)
             {
-                var rotateMatrix = new Matrix();
+                var rotateMatrix = Matrix.Identity;
 
                 var path = CreatePolygonMaskFromOffsetCollection(polygonMask);
 
