@@ -31,7 +31,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
             {
                 NotifyCollectionChangedAction.Add, NotifyCollectionChangedAction.Replace, NotifyCollectionChangedAction.Add,
                 NotifyCollectionChangedAction.Remove, NotifyCollectionChangedAction.Reset,
-            }, actions);
+            }, actions.ToArray());
             Assert.Equal(new[] { "c" }, dictionary.Keys);
             Assert.NotSame(source, dictionary["c"]);
         }
