@@ -69,11 +69,6 @@ namespace Rendario.Types
             return rawValue.GetHashCode();
         }
 
-        public override string ToString()
-        {
-            return rawValue + " " + DefaultUnit;
-        }
-
         public static bool operator ==(UnitBase<TUnit, TQuantity> a, UnitBase<TUnit, TQuantity> b)
         {
             return ReferenceEquals(a, null) ? ReferenceEquals(b, null) : a.Equals(b as TQuantity);
