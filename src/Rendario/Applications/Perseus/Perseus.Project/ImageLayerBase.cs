@@ -34,6 +34,7 @@ namespace Rendario.Applications.Perseus.Project
 
         [DataMember]
         private bool isAligned;
+        [DataMember]
         private bool alignedFromMetaData;
         private List<DragHandlerPoint> dragPoints;
         #endregion
