@@ -4,7 +4,7 @@ using System.Runtime.Serialization;
 
 namespace Maps.Common.Types
 {
-    /// <summary>Font family, size in points, bold and italic; each change raises PropertyChanged with the property's name.</summary>
+    /// <summary>Font family and size in points; each change raises PropertyChanged with the property's name.</summary>
     [DataContract]
     public class FontFormat : INotifyPropertyChanged
     {
@@ -13,12 +13,6 @@ namespace Maps.Common.Types
 
         [DataMember]
         private double fontSize;
-
-        [DataMember]
-        private bool isBold;
-
-        [DataMember]
-        private bool isItalic;
 
         public FontFormat(string fontFamily, double fontSize)
         {
@@ -38,18 +32,6 @@ namespace Maps.Common.Types
         {
             get => fontSize;
             set => Set(ref fontSize, value, nameof(FontSize));
-        }
-
-        public bool IsBold
-        {
-            get => isBold;
-            set => Set(ref isBold, value, nameof(IsBold));
-        }
-
-        public bool IsItalic
-        {
-            get => isItalic;
-            set => Set(ref isItalic, value, nameof(IsItalic));
         }
 
         private void Set<T>(ref T field, T value, string propertyName)

@@ -60,30 +60,30 @@ namespace Maps.Plugins.Interfaces.VectorGraphics
     [DataContract]
     public class PolyLineObject : VectorGraphicsObject
     {
+        [DataMember]
+        private List<Point> points;
+
         public PolyLineObject(IEnumerable<Point> points)
         {
-            Points = points.ToList();
+            this.points = points.ToList();
         }
 
-        [DataMember]
-        public List<Point> Points { get; private set; }
-
-        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Points);
+        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, points);
     }
 
     /// <summary>A closed outline through the points, in order.</summary>
     [DataContract]
     public class PolygonObject : VectorGraphicsObject
     {
+        [DataMember]
+        private List<Point> points;
+
         public PolygonObject(IEnumerable<Point> points)
         {
-            Points = points.ToList();
+            this.points = points.ToList();
         }
 
-        [DataMember]
-        public List<Point> Points { get; private set; }
-
-        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Points);
+        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, points);
     }
 
     /// <summary>
@@ -93,25 +93,23 @@ namespace Maps.Plugins.Interfaces.VectorGraphics
     [DataContract]
     public class CurveObject : VectorGraphicsObject
     {
+        [DataMember]
+        private List<Point> points;
+
         public CurveObject(IEnumerable<Point> points)
         {
-            Points = points.ToList();
-            if (Points.Count % 3 != 1)
-                throw new ArgumentException("A curve needs a start point and three points a segment.", nameof(points));
+            this.points = points.ToList();
         }
-
-        [DataMember]
-        public List<Point> Points { get; private set; }
 
         /// <summary>The bounds of the curve itself, which passes inside its control points.</summary>
         public override VectorGraphicsBounds GetBounds(Position position)
         {
-            if (Points == null || Points.Count == 0)
+            if (points == null || points.Count == 0)
                 return null;
-            var extremes = new List<Point> { Points[0] };
-            for (var i = 0; i + 3 < Points.Count; i += 3)
+            var extremes = new List<Point> { points[0] };
+            for (var i = 0; i + 3 < points.Count; i += 3)
             {
-                Point p0 = Points[i], p1 = Points[i + 1], p2 = Points[i + 2], p3 = Points[i + 3];
+                Point p0 = points[i], p1 = points[i + 1], p2 = points[i + 2], p3 = points[i + 3];
                 extremes.Add(p3);
                 foreach (var t in TurningPoints(p0.X, p1.X, p2.X, p3.X).Concat(TurningPoints(p0.Y, p1.Y, p2.Y, p3.Y)))
                     extremes.Add(new Point(Bezier(p0.X, p1.X, p2.X, p3.X, t), Bezier(p0.Y, p1.Y, p2.Y, p3.Y, t)));
@@ -153,64 +151,64 @@ namespace Maps.Plugins.Interfaces.VectorGraphics
     [DataContract]
     public class RectangleObject : VectorGraphicsObject
     {
+        [DataMember]
+        private Point center;
+
+        [DataMember]
+        private double width;
+
+        [DataMember]
+        private double height;
+
         public RectangleObject(Point center, double width, double height)
         {
-            Center = center;
-            Width = width;
-            Height = height;
+            this.center = center;
+            this.width = width;
+            this.height = height;
         }
 
-        [DataMember]
-        public Point Center { get; private set; }
-
-        [DataMember]
-        public double Width { get; private set; }
-
-        [DataMember]
-        public double Height { get; private set; }
-
-        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Box(Center, Width, Height));
+        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Box(center, width, height));
     }
 
     /// <summary>An ellipse with upright axes, given by its centre and its width and height.</summary>
     [DataContract]
     public class EllipseObject : VectorGraphicsObject
     {
+        [DataMember]
+        private Point center;
+
+        [DataMember]
+        private double width;
+
+        [DataMember]
+        private double height;
+
         public EllipseObject(Point center, double width, double height)
         {
-            Center = center;
-            Width = width;
-            Height = height;
+            this.center = center;
+            this.width = width;
+            this.height = height;
         }
 
-        [DataMember]
-        public Point Center { get; private set; }
-
-        [DataMember]
-        public double Width { get; private set; }
-
-        [DataMember]
-        public double Height { get; private set; }
-
-        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Box(Center, Width, Height));
+        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Box(center, width, height));
     }
 
-    /// <summary>A cross marking a point: a horizontal and a vertical line of length Size through the centre.</summary>
+    /// <summary>A cross marking a point: a horizontal and a vertical line of the given size through the centre.</summary>
     [DataContract]
     public class CrossHairObject : VectorGraphicsObject
     {
+        [DataMember]
+        private Point center;
+
+        [DataMember]
+        private double size;
+
         public CrossHairObject(Point center, double size)
         {
-            Center = center;
-            Size = size;
+            this.center = center;
+            this.size = size;
         }
 
-        [DataMember]
-        public Point Center { get; private set; }
-
-        [DataMember]
-        public double Size { get; private set; }
-
-        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Box(Center, Size, Size));
+        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Box(center, size, size));
     }
 }
