@@ -1,5 +1,4 @@
-// Stand-in for Maps.Common.PerseusBase (the job framework of the job-control service): the job contracts,
-// job states, the job snapshot and the data-space estimate of a job.
+// Stand-in for Maps.Common.PerseusBase (the job framework of the job-control service): the job contracts, job states, the job snapshot and the data-space estimate of a job.
 using System;
 using System.Runtime.Serialization;
 

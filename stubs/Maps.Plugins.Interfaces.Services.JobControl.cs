@@ -1,5 +1,4 @@
-// Stand-in for Maps.Plugins.Interfaces.Services.JobControl: the service the jobs tell how long they will take,
-// with a plain implementation that keeps the latest estimate of each job.
+// Stand-in for Maps.Plugins.Interfaces.Services.JobControl: the service the jobs tell how long they will take, with a plain implementation that keeps the latest estimate of each job.
 using System;
 using System.Collections.Generic;
 
