@@ -10,10 +10,11 @@ namespace Maps.Common.Types
             return Math.Abs(a - b) <= delta;
         }
 
-        /// <summary>Whether a and b are the same when rounded to <paramref name="decimals"/> decimals.</summary>
+        /// <summary>Whether a and b have the same first <paramref name="decimals"/> decimals.</summary>
         public static bool DoubleEqualsWithPrecision(double a, double b, int decimals)
         {
-            return Math.Round(a, decimals) == Math.Round(b, decimals);
+            var scale = Math.Pow(10, decimals);
+            return Math.Floor(a * scale) == Math.Floor(b * scale);
         }
     }
 }

@@ -1,29 +1,38 @@
 // Stand-in for Maps.Plugins.DataTypes (the plugin interface's value types): the length, angle and position
 // values that cross the plugin boundary, and the permissions a layer grants.
 using System;
+using System.Runtime.Serialization;
 
 namespace Maps.Plugins.DataTypes
 {
     /// <summary>A length in metres.</summary>
+    [DataContract]
     public struct LengthValue
     {
+        [DataMember]
+        private double meters;
+
         internal LengthValue(double meters)
         {
-            Meters = meters;
+            this.meters = meters;
         }
 
-        internal double Meters { get; }
+        internal double Meters => meters;
     }
 
     /// <summary>An angle in degrees.</summary>
+    [DataContract]
     public struct AngleValue
     {
+        [DataMember]
+        private double degrees;
+
         internal AngleValue(double degrees)
         {
-            Degrees = degrees;
+            this.degrees = degrees;
         }
 
-        internal double Degrees { get; }
+        internal double Degrees => degrees;
     }
 
     public struct PositionValue

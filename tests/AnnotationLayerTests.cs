@@ -188,6 +188,13 @@ namespace Rendario.Applications.Perseus.Project.Tests
 
             Assert.Equal("Squares detected for Scan", squares.DisplayName);
             AssertRect(squares.GetVisibleBounds(), 1e-3, 2e-3, 200e-6, 200e-6, 30);
+            using (var stream = new MemoryStream())
+            {
+                DataContractSerializer.Serialize(stream, new LayerGroup { Layers = { squares } });
+                stream.Position = 0;
+                var loaded = DataContractSerializer.Deserialize<LayerGroup>(stream).Layers.Single();
+                AssertRect(((GridSquaresLayer)loaded).GetVisibleBounds(), 1e-3, 2e-3, 200e-6, 200e-6, 30);
+            }
             Assert.Equal(2, squares.Layers.Count);
             var first = (AnnotationLayer)squares.Layers[0];
             var centre = OnStage(30e-6, 20e-6);

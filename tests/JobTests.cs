@@ -146,9 +146,12 @@ namespace Rendario.Applications.Perseus.Project.Tests
             job.Progress = 0.503;
             Assert.Equal(0.5, job.Progress);
             job.Progress = 0.51;
-
             Assert.Equal(0.51, job.Progress);
-            Assert.Equal(new[] { "Progress", "Progress" }, changes);
+            job.Progress = 0.996;
+            job.Progress = 1;
+
+            Assert.Equal(1, job.Progress);
+            Assert.Equal(new[] { "Progress", "Progress", "Progress", "Progress" }, changes);
         }
 
         [Fact]
