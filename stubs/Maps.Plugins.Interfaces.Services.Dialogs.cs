@@ -37,7 +37,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageD
     {
         None,
         Yes,
-        No,
         Cancel
     }
 
@@ -52,14 +51,6 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageD
         Result Result { get; set; }
 
         void AddCustomButton(string content, ICommand command, bool isDefault, bool isCancel, bool closesDialog, string toolTip, string automationId);
-    }
-
-    /// <summary>A button added to a dialog: its text and what clicking it does.</summary>
-    public class DialogButton
-    {
-        public string Content { get; set; }
-
-        public ICommand Command { get; set; }
     }
 
     /// <summary>A message box that keeps what it asks; its result is set by its commands or by the dialog service.</summary>
@@ -78,21 +69,15 @@ namespace Maps.Plugins.Interfaces.Services.DialogFactoryService.Dialogs.MessageD
 
         public string Message { get; }
 
-        public List<DialogButton> CustomButtons { get; } = new List<DialogButton>();
-
         public ICommand YesCommand { get; }
 
         public ICommand CancelCommand { get; }
 
         public Result Result { get; set; }
 
-        /// <remarks>
-        /// Keeps the text and the command; the other arguments (default and cancel button, <paramref name="closesDialog"/>
-        /// (true from every caller), tool tip, UI automation id) only matter to a real screen.
-        /// </remarks>
+        /// <remarks>Buttons only matter to a real screen: the host answers through the dialog service.</remarks>
         public void AddCustomButton(string content, ICommand command, bool isDefault, bool isCancel, bool closesDialog, string toolTip, string automationId)
         {
-            CustomButtons.Add(new DialogButton { Content = content, Command = command });
         }
 
         private class ResultCommand : ICommand

@@ -1,5 +1,4 @@
-// Stand-in for Maps.UsageTracking (the Revulytics usage analytics service): a plain service that keeps the
-// events it is given in a list and sends nothing anywhere.
+// Stand-in for Maps.UsageTracking (the Revulytics usage analytics service): a plain service that keeps the events it is given in a list and sends nothing anywhere.
 using System.Collections.Generic;
 
 namespace Maps.UsageTracking
