@@ -216,6 +216,22 @@ namespace Rendario.Applications.Perseus.Project.Tests
         }
 
         [Fact]
+        public void SquaresFollowTheAlignmentOfTheTileLayer()
+        {
+            var scan = Scan();
+            var shift = Matrix.Identity;
+            shift.Translate(1e-3, 0);
+            scan.TransformHistory.Add(new TransformData(shift, "align"));
+
+            var square = (AnnotationLayer)new GridSquaresLayer(scan, new[] { Square(30e-6, 20e-6, 10e-6, 20e-6, 15) }).Layers.Single();
+
+            // The square moves with the layer's alignment, as the layer's origin does.
+            var centre = OnStage(30e-6, 20e-6);
+            AssertRect(square.GetVisibleBounds(), centre.X + 1e-3, centre.Y, 10e-6, 20e-6, 15);
+            Assert.Equal(2e-3, (double)scan.GetTransformedOrigin().X, 12);
+        }
+
+        [Fact]
         public void SquaresFromBeforeVersion39AreBoundedByTheirChildren()
         {
             var scan = Scan(0);

@@ -2162,9 +2162,10 @@ namespace Rendario.Applications.Perseus.Project
             // the point with respect to the top left corner of the TileLayer.
             // Then, translate again to place the point with respect to the left corner of the
             // stage while accounting for the original rotation of the position.
-            var transformHistory = TransformHistory.Aggregate();
+            var transformHistory = Matrix.Identity;
             transformHistory.Rotate(LayerRotation.RawValue);
             transformHistory.Translate(topLeft.X.RawValue, topLeft.Y.RawValue);
+            transformHistory.Append(TransformHistory.Aggregate());
 
             for (var i = 0; i < offsetCollection.Length; i++)
             {
