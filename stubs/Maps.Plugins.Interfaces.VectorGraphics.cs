@@ -147,9 +147,9 @@ namespace Maps.Plugins.Interfaces.VectorGraphics
         }
     }
 
-    /// <summary>An upright rectangle given by its centre and size.</summary>
+    /// <summary>A shape given by its centre and the size of the upright box around it.</summary>
     [DataContract]
-    public class RectangleObject : VectorGraphicsObject
+    public abstract class CenteredObject : VectorGraphicsObject
     {
         [DataMember]
         private Point center;
@@ -160,7 +160,7 @@ namespace Maps.Plugins.Interfaces.VectorGraphics
         [DataMember]
         private double height;
 
-        public RectangleObject(Point center, double width, double height)
+        protected CenteredObject(Point center, double width, double height)
         {
             this.center = center;
             this.width = width;
@@ -168,47 +168,32 @@ namespace Maps.Plugins.Interfaces.VectorGraphics
         }
 
         public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Box(center, width, height));
+    }
+
+    /// <summary>An upright rectangle given by its centre and size.</summary>
+    [DataContract]
+    public class RectangleObject : CenteredObject
+    {
+        public RectangleObject(Point center, double width, double height) : base(center, width, height)
+        {
+        }
     }
 
     /// <summary>An ellipse with upright axes, given by its centre and its width and height.</summary>
     [DataContract]
-    public class EllipseObject : VectorGraphicsObject
+    public class EllipseObject : CenteredObject
     {
-        [DataMember]
-        private Point center;
-
-        [DataMember]
-        private double width;
-
-        [DataMember]
-        private double height;
-
-        public EllipseObject(Point center, double width, double height)
+        public EllipseObject(Point center, double width, double height) : base(center, width, height)
         {
-            this.center = center;
-            this.width = width;
-            this.height = height;
         }
-
-        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Box(center, width, height));
     }
 
     /// <summary>A cross marking a point: a horizontal and a vertical line of the given size through the centre.</summary>
     [DataContract]
-    public class CrossHairObject : VectorGraphicsObject
+    public class CrossHairObject : CenteredObject
     {
-        [DataMember]
-        private Point center;
-
-        [DataMember]
-        private double size;
-
-        public CrossHairObject(Point center, double size)
+        public CrossHairObject(Point center, double size) : base(center, size, size)
         {
-            this.center = center;
-            this.size = size;
         }
-
-        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, Box(center, size, size));
     }
 }
