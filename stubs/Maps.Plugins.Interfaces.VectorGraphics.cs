@@ -56,14 +56,14 @@ namespace Maps.Plugins.Interfaces.VectorGraphics
         }
     }
 
-    /// <summary>Straight lines through the points, in order.</summary>
+    /// <summary>A shape given by its points, in order; it covers the upright box around them.</summary>
     [DataContract]
-    public class PolyLineObject : VectorGraphicsObject
+    public abstract class PointsObject : VectorGraphicsObject
     {
         [DataMember]
-        private List<Point> points;
+        protected List<Point> points;
 
-        public PolyLineObject(IEnumerable<Point> points)
+        protected PointsObject(IEnumerable<Point> points)
         {
             this.points = points.ToList();
         }
@@ -71,19 +71,22 @@ namespace Maps.Plugins.Interfaces.VectorGraphics
         public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, points);
     }
 
+    /// <summary>Straight lines through the points, in order.</summary>
+    [DataContract]
+    public class PolyLineObject : PointsObject
+    {
+        public PolyLineObject(IEnumerable<Point> points) : base(points)
+        {
+        }
+    }
+
     /// <summary>A closed outline through the points, in order.</summary>
     [DataContract]
-    public class PolygonObject : VectorGraphicsObject
+    public class PolygonObject : PointsObject
     {
-        [DataMember]
-        private List<Point> points;
-
-        public PolygonObject(IEnumerable<Point> points)
+        public PolygonObject(IEnumerable<Point> points) : base(points)
         {
-            this.points = points.ToList();
         }
-
-        public override VectorGraphicsBounds GetBounds(Position position) => GetBounds(position, points);
     }
 
     /// <summary>
@@ -91,14 +94,10 @@ namespace Maps.Plugins.Interfaces.VectorGraphics
     /// its end point.
     /// </summary>
     [DataContract]
-    public class CurveObject : VectorGraphicsObject
+    public class CurveObject : PointsObject
     {
-        [DataMember]
-        private List<Point> points;
-
-        public CurveObject(IEnumerable<Point> points)
+        public CurveObject(IEnumerable<Point> points) : base(points)
         {
-            this.points = points.ToList();
         }
 
         /// <summary>The bounds of the curve itself, which passes inside its control points.</summary>
