@@ -115,22 +115,22 @@ namespace System.Windows.Input
 {
     public sealed class Cursor
     {
-        internal Cursor(string name)
+        internal Cursor()
         {
-            Name = name;
         }
-
-        public string Name { get; }
     }
 
     public static class Cursors
     {
-        public static readonly Cursor AppStarting = new Cursor("AppStarting");
+        public static readonly Cursor AppStarting = new Cursor();
     }
 
-    /// <summary>The mouse of the host's user interface; this stand-in only keeps the cursor that is set.</summary>
+    /// <summary>The mouse of the host's user interface; this stand-in has no cursor to show and drops the one that is set.</summary>
     public static class Mouse
     {
-        public static Cursor OverrideCursor { get; set; }
+        public static Cursor OverrideCursor
+        {
+            set { }
+        }
     }
 }

@@ -75,19 +75,19 @@ namespace Rendario.Applications.Perseus.HolderManager
         public List<VectorObject> VectorGraphics { get; private set; }
 
         [DataMember]
-        public string Manufacturer { get; set; }
+        public string Manufacturer { get; private set; }
 
         [DataMember]
-        public string MfrPartNumber { get; set; }
+        public string MfrPartNumber { get; private set; }
 
         [DataMember]
-        public DateTime TimeStamp { get; set; }
+        public DateTime TimeStamp { get; private set; }
 
         [DataMember]
-        public bool UserDefined { get; set; }
+        public bool UserDefined { get; private set; }
 
         [DataMember]
-        public string VersionNumber { get; set; }
+        public string VersionNumber { get; private set; }
 
         Guid IHolderInfo.HolderGuid => Guid;
 

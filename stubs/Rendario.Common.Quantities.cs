@@ -53,11 +53,6 @@ namespace Rendario.Common.Quantities
             return value / Math.Pow(10, (int)prefix);
         }
 
-        public static Length operator +(Length a, Length b)
-        {
-            return new Length(a.value + b.value);
-        }
-
         public static Length operator -(Length a, Length b)
         {
             return new Length(a.value - b.value);

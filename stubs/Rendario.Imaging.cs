@@ -26,27 +26,10 @@ namespace Rendario.Imaging
             this.pixels = pixels;
         }
 
-        /// <summary>An 8-bit grey image of the bitmap; a colour becomes its luma, 0.299 R + 0.587 G + 0.114 B (rounded).</summary>
+        /// <summary>The size of the bitmap as an 8-bit grey image; its pixels are not read (the caller reads the size only).</summary>
         public RawImage(Bitmap bitmap)
         {
             Descriptor = new DescriptorData(bitmap.Width, bitmap.Height, 8, Encoding.Unsigned);
-            var argb = new int[bitmap.Width * bitmap.Height];
-            var data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-            try
-            {
-                for (int y = 0; y < bitmap.Height; y++)
-                    Marshal.Copy(IntPtr.Add(data.Scan0, y * data.Stride), argb, y * bitmap.Width, bitmap.Width);
-            }
-            finally
-            {
-                bitmap.UnlockBits(data);
-            }
-            pixels = new ushort[argb.Length];
-            for (int i = 0; i < argb.Length; i++)
-            {
-                int colour = argb[i];
-                pixels[i] = (ushort)Math.Round(0.299 * ((colour >> 16) & 0xFF) + 0.587 * ((colour >> 8) & 0xFF) + 0.114 * (colour & 0xFF));
-            }
         }
 
         public enum Encoding

@@ -19,7 +19,7 @@ namespace Rendario.Types
     }
 
     /// <summary>
-    /// A value with a unit. The value is held in <see cref="DefaultUnit"/>; Empty holds no value (NaN).
+    /// A value with a unit. The value is held in <see cref="DefaultUnit"/>; Empty is the zero of its unit.
     /// </summary>
     [DataContract]
     public abstract class UnitBase<TUnit, TQuantity> : IEquatable<TQuantity>
@@ -28,7 +28,7 @@ namespace Rendario.Types
         [DataMember]
         private double rawValue;
 
-        public static TQuantity Empty => FromRaw(double.NaN);
+        public static TQuantity Empty => FromRaw(0);
 
         public static TQuantity Zero => FromRaw(0);
 

@@ -87,6 +87,20 @@ namespace Rendario.Applications.Perseus.Project.Tests
         }
 
         [Fact]
+        public void AnAreaWhoseRotationWasNeverSetStandsUpright()
+        {
+            var area = new AnnotationLayer { StagePosition = At(0.6e-3, 0.9e-3), Size = Size(20e-6, 10e-6), IsArea = true };
+
+            var bounds = area.GetVisibleBounds();
+            AssertRect(bounds, 0.6e-3, 0.9e-3, 20e-6, 10e-6, 0);
+            var corners = bounds.GetTransformedCorners();
+            Assert.Equal(0.59e-3, corners.Min(c => c.X), 12);
+            Assert.Equal(0.61e-3, corners.Max(c => c.X), 12);
+            Assert.Equal(0.895e-3, corners.Min(c => c.Y), 12);
+            Assert.Equal(0.905e-3, corners.Max(c => c.Y), 12);
+        }
+
+        [Fact]
         public void AnAnnotationWithShapesIsBoundedByTheirUnionAroundItsPosition()
         {
             var annotation = new AnnotationLayer { StagePosition = At(1e-3, 2e-3, r: 30), Size = Size(1, 1) };

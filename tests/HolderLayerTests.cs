@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Media;
-using BitMiracle.LibTiff.Classic;
 using Maps.Common.Extensions;
 using Maps.Common.Services;
 using Maps.Common.Services.Metadata;
@@ -89,17 +87,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
             var file = Path.Combine(fiducial.GetFiducialTargetDirectory(), Guid.NewGuid() + ".tiff");
             var path = Path.Combine(project.FileSystemLocation, file);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var tiff = Tiff.Open(path, "w"))
-            {
-                tiff.SetField(TiffTag.IMAGEWIDTH, 4);
-                tiff.SetField(TiffTag.IMAGELENGTH, 2);
-                tiff.SetField(TiffTag.BITSPERSAMPLE, 8);
-                tiff.SetField(TiffTag.SAMPLESPERPIXEL, 1);
-                tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
-                tiff.SetField(TiffTag.ROWSPERSTRIP, 2);
-                tiff.WriteScanline(new byte[] { 0, 50, 100, 150 }, 0);
-                tiff.WriteScanline(new byte[] { 200, 250, 0, 50 }, 1);
-            }
+            TestHost.WriteTiff(path, 4, 8, new[] { 0, 50, 100, 150, 200, 250, 0, 50 });
             var image = new ImageLayer(project.FileSystemLocation, file) { HorizontalFieldWidth = new Length(0.002, LinearUnit.Meters) };
             fiducial.SetTarget(new Position(new QLength(x), new QLength(y), new QLength(0), new Angle(0), null), offset, new Angle(0), image);
         }
@@ -245,29 +233,27 @@ namespace Rendario.Applications.Perseus.Project.Tests
             Assert.Equal(next.GetDefinedOffset(), next.GetCurrentOffset());
         }
 
+        /// <summary>Saves the holder, drops the format version (and puts <paramref name="initialOffset"/> in), loads it and initialises it.</summary>
+        private HolderLayer LoadAsOldFormat(HolderLayer holder, string initialOffset = null)
+        {
+            var loaded = TestHost.SaveAndLoad(holder, xml =>
+            {
+                xml = Regex.Replace(xml, "<HolderFormatVersion.*</HolderFormatVersion>", "");
+                return initialOffset == null ? xml : Regex.Replace(xml, "<InitialOffset i:nil=\"true\" xmlns:(\\w+)=\"([^\"]*)\"/>", initialOffset);
+            });
+            loaded.InitializeContent(project.FileSystemLocation);
+            return loaded;
+        }
+
         [Fact]
         public void AnOldHolderFileTurnsItsTransformsIntoTheFrameOfItsInitialOffset()
         {
             var holder = new HolderLayer(holderDefinition, project.FileSystemLocation);
             holder.HolderOutline.TransformHistory.Clear();
             holder.HolderOutline.TransformHistory.Add(new TransformData(Translation(0.001, 0), "aligned"));
-            string xml;
-            using (var stream = new MemoryStream())
-            {
-                Maps.Common.Utils.DataContractSerializer.Serialize(stream, holder);
-                xml = Encoding.UTF8.GetString(stream.ToArray());
-            }
             // Older files have no format version and keep the offset as a stage position: (10, 20) mm turned by 90 degrees.
-            xml = Regex.Replace(xml, "<HolderFormatVersion.*</HolderFormatVersion>", "");
-            xml = Regex.Replace(xml, "<InitialOffset i:nil=\"true\" xmlns:(\\w+)=\"([^\"]*)\"/>", "<InitialOffset xmlns:s=\"$2\" xmlns:q=\"http://schemas.datacontract.org/2004/07/Rendario.Common.Quantities\">"
+            var loaded = LoadAsOldFormat(holder, "<InitialOffset xmlns:s=\"$2\" xmlns:q=\"http://schemas.datacontract.org/2004/07/Rendario.Common.Quantities\">"
                 + "<s:R><q:value>1.5707963267948966</q:value></s:R><s:X><q:value>0.01</q:value></s:X><s:Y><q:value>0.02</q:value></s:Y></InitialOffset>");
-
-            HolderLayer loaded;
-            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(xml)))
-            {
-                loaded = Maps.Common.Utils.DataContractSerializer.Deserialize<HolderLayer>(stream);
-            }
-            loaded.InitializeContent(project.FileSystemLocation);
 
             var history = loaded.HolderOutline.TransformHistory;
             Assert.Equal(new[] { "Holder offset", "aligned" }, history.Select(entry => entry.Description));
@@ -275,6 +261,16 @@ namespace Rendario.Applications.Perseus.Project.Tests
             // The alignment's move is turned into the frame of the offset.
             AssertMatrix(history[1].Transform, 1, 0, 0, 1, 0, 0.001);
             Assert.Equal(new Version(2, 1), loaded.HolderFormatVersion);
+        }
+
+        [Fact]
+        public void AnOldHolderFileWithoutInitialOffsetStartsFromThePluginsOffset()
+        {
+            var loaded = LoadAsOldFormat(new HolderLayer(holderDefinition, project.FileSystemLocation));
+
+            var history = loaded.HolderOutline.TransformHistory;
+            Assert.Equal(new[] { "Holder offset" }, history.Select(entry => entry.Description));
+            AssertMatrix(history[0].Transform, 1, 0, 0, 1, 0.01, 0.02);
         }
     }
 }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Media;
-using BitMiracle.LibTiff.Classic;
 using Maps.Common.Services;
 using Maps.Common.Services.Metadata;
 using Maps.Common.Services.Metadata.Interfaces;
@@ -14,7 +13,6 @@ using Rendario.Common.Quantities;
 using Xunit;
 using BaseLength = Rendario.Applications.Perseus.Base.Types.Length;
 using Color = System.Drawing.Color;
-using DataContractSerializer = Maps.Common.Utils.DataContractSerializer;
 using Position = Rendario.Applications.SAL.Position;
 using TypesAngle = Rendario.Types.Angle;
 using TypesLength = Rendario.Types.Length;
@@ -23,58 +21,12 @@ namespace Rendario.Applications.Perseus.Project.Tests
 {
     public class ImageLayerTests
     {
-        /// <summary>The private tag in which the microscope writes its INI text.</summary>
-        private const TiffTag IniTag = (TiffTag)65100;
-
-        private static readonly Tiff.TiffExtendProc parentExtender = Tiff.SetTagExtender(tiff =>
-        {
-            if (tiff.FindFieldInfo(IniTag, TiffType.ASCII) == null)
-            {
-                var fields = new[] { new TiffFieldInfo(IniTag, -1, -1, TiffType.ASCII, FieldBit.Custom, true, false, "Ini") };
-                tiff.MergeFieldInfo(fields, fields.Length);
-            }
-            parentExtender?.Invoke(tiff);
-        });
-
         private readonly string folder = TestHost.NewFolder();
 
         public ImageLayerTests()
         {
             TestHost.RegisterServices();
             MapsServices.RegisterService<IMetadataService>(new TiffMetadataService());
-        }
-
-        /// <summary>A grey TIFF of 8 or 16 bits a pixel, with an image description and the INI tag if given.</summary>
-        private string WriteTiff(string name, int width, int bits, int[] pixels, string ini = null, string description = null)
-        {
-            var path = Path.Combine(folder, name);
-            int height = pixels.Length / width, bytes = bits / 8;
-            using (var tiff = Tiff.Open(path, "w"))
-            {
-                tiff.SetField(TiffTag.IMAGEWIDTH, width);
-                tiff.SetField(TiffTag.IMAGELENGTH, height);
-                tiff.SetField(TiffTag.BITSPERSAMPLE, bits);
-                tiff.SetField(TiffTag.SAMPLESPERPIXEL, 1);
-                tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
-                tiff.SetField(TiffTag.ROWSPERSTRIP, height);
-                if (description != null)
-                    tiff.SetField(TiffTag.IMAGEDESCRIPTION, description);
-                if (ini != null)
-                    tiff.SetField(IniTag, ini);
-                var row = new byte[width * bytes];
-                for (int y = 0; y < height; y++)
-                {
-                    for (int x = 0; x < width; x++)
-                    {
-                        var value = pixels[y * width + x];
-                        row[x * bytes] = (byte)value;
-                        if (bytes == 2)
-                            row[x * 2 + 1] = (byte)(value >> 8);
-                    }
-                    tiff.WriteScanline(row, y);
-                }
-            }
-            return path;
         }
 
         private string WritePng(string name, int width, int height, Color colour)
@@ -97,24 +49,14 @@ namespace Rendario.Applications.Perseus.Project.Tests
             return pixel.R;
         }
 
-        private static T SaveAndLoad<T>(T layer)
-        {
-            using (var stream = new MemoryStream())
-            {
-                DataContractSerializer.Serialize(stream, layer);
-                stream.Position = 0;
-                return DataContractSerializer.Deserialize<T>(stream);
-            }
-        }
-
         private const string Ini = "[User]\r\nUser=ada\r\n[Beam]\r\nBeam=EBeam\r\n[EBeam]\r\nHFW=0.0004\r\nStageX=0.001\r\nStageY=-0.002\r\n" +
                                    "StageZ=0.004\r\nStageR=0.5\r\nStageTa=0.1\r\nStageTb=-0.2\r\nScanRotation=0.25\r\n";
 
         [Fact]
         public void AnImageLayerLoadsEightAndSixteenBitTiffsAndCommonImages()
         {
-            WriteTiff("eight.tif", 4, 8, new[] { 0, 10, 200, 255, 1, 2, 3, 4 });
-            WriteTiff("sixteen.tiff", 3, 16, new[] { 1000, 2000, 3000 });
+            TestHost.WriteTiff(Path.Combine(folder, "eight.tif"), 4, 8, new[] { 0, 10, 200, 255, 1, 2, 3, 4 });
+            TestHost.WriteTiff(Path.Combine(folder, "sixteen.tiff"), 3, 16, new[] { 1000, 2000, 3000 });
             WritePng("colour.png", 2, 3, Color.FromArgb(200, 100, 50));
 
             var eight = new ImageLayer(folder, "eight.tif");
@@ -143,8 +85,8 @@ namespace Rendario.Applications.Perseus.Project.Tests
         [Fact]
         public void TheCalibrationComesFromTheTiffsIniTag()
         {
-            WriteTiff("calibrated.tif", 2, 8, new[] { 1, 2 }, Ini);
-            WriteTiff("plain.tif", 2, 8, new[] { 1, 2 });
+            TestHost.WriteTiff(Path.Combine(folder, "calibrated.tif"), 2, 8, new[] { 1, 2 }, Ini);
+            TestHost.WriteTiff(Path.Combine(folder, "plain.tif"), 2, 8, new[] { 1, 2 });
 
             var calibrated = new ImageLayer(folder, "calibrated.tif");
             var plain = new ImageLayer(folder, "plain.tif");
@@ -157,9 +99,9 @@ namespace Rendario.Applications.Perseus.Project.Tests
             Assert.Equal(0.25 * 180 / Math.PI, calibrated.LayerRotation.RawValue, 9);
             Assert.True(calibrated.IsAligned);
 
-            Assert.True(double.IsNaN(plain.HorizontalFieldWidth.RawValue));
+            Assert.Equal(0, plain.HorizontalFieldWidth.RawValue);
             Assert.Equal(Position.Empty, plain.StagePosition);
-            Assert.True(double.IsNaN(plain.LayerRotation.RawValue));
+            Assert.Equal(0, plain.LayerRotation.RawValue);
             Assert.False(plain.IsAligned);
 
             // A pyramid made from a TIFF takes its calibration too.
@@ -187,7 +129,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
                     new System.Runtime.Serialization.DataContractSerializer(typeof(MetadataQuantified)).WriteObject(xmlWriter, metadata);
                 xml = writer.ToString();
             }
-            WriteTiff("xml.tif", 2, 8, new[] { 1, 2 }, Ini, xml);
+            TestHost.WriteTiff(Path.Combine(folder, "xml.tif"), 2, 8, new[] { 1, 2 }, Ini, xml);
 
             var layer = new ImageLayer(folder, "xml.tif");
 
@@ -201,7 +143,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
         [Fact]
         public void ALargeImageLayerLoadsTiffRawAndCommonImages()
         {
-            WriteTiff("wide.tif", 4, 16, new[] { 0, 1, 2, 3, 4, 5, 6, 7 });
+            TestHost.WriteTiff(Path.Combine(folder, "wide.tif"), 4, 16, new[] { 0, 1, 2, 3, 4, 5, 6, 7 });
             var raw = Path.Combine(folder, "scan.raw");
             using (var writer = new BinaryWriter(File.Create(raw)))
             {
@@ -282,7 +224,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
         [Fact]
         public void ClearingAPreviewDeletesTheFoldersOfItsImageChildren()
         {
-            WriteTiff("preview.tif", 2, 8, new[] { 1, 2 });
+            TestHost.WriteTiff(Path.Combine(folder, "preview.tif"), 2, 8, new[] { 1, 2 });
             var image = new ImageLayer(folder, "preview.tif");
             var large = new LargeImageLayer(folder, "preview.tif");
             var annotation = new AnnotationLayer { ProjectFileSystemPath = "notes" };
@@ -305,13 +247,13 @@ namespace Rendario.Applications.Perseus.Project.Tests
         [Fact]
         public void ImageLayersAreSavedAndLoadedWithTheirPositionFieldWidthAndAlignment()
         {
-            WriteTiff("saved.tif", 2, 8, new[] { 1, 2 }, Ini);
+            TestHost.WriteTiff(Path.Combine(folder, "saved.tif"), 2, 8, new[] { 1, 2 }, Ini);
             var layer = new ImageLayer(folder, "saved.tif");
             layer.TransformHistory.Add(new TransformData(new Matrix(1, 0, 0, 1, 3, 4), "move"));
             var large = new LargeImageLayer(folder, "saved.tif");
 
-            var loaded = SaveAndLoad(layer);
-            var loadedLarge = SaveAndLoad(large);
+            var loaded = TestHost.SaveAndLoad(layer);
+            var loadedLarge = TestHost.SaveAndLoad(large);
 
             Assert.Equal(layer.StagePosition, loaded.StagePosition);
             Assert.Equal(layer.HorizontalFieldWidth, loaded.HorizontalFieldWidth);

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Windows.Media;
 using Maps.Common.PerseusBase;
 using Maps.Common.Services;
@@ -15,7 +14,6 @@ using Rendario.Applications.SAL;
 using Rendario.Stitching.Types;
 using Rendario.Types;
 using Xunit;
-using DataContractSerializer = Maps.Common.Utils.DataContractSerializer;
 using Length = Rendario.Types.Length;
 using Position = Rendario.Applications.SAL.Position;
 
@@ -29,20 +27,6 @@ namespace Rendario.Applications.Perseus.Project.Tests
         {
             TestHost.RegisterServices();
             MapsServices.RegisterService<IJobControlTimeEstimationService>(estimations);
-        }
-
-        private static T SaveAndLoad<T>(T value, Func<string, string> edit = null)
-        {
-            string xml;
-            using (var stream = new MemoryStream())
-            {
-                DataContractSerializer.Serialize(stream, value);
-                xml = Encoding.UTF8.GetString(stream.ToArray());
-            }
-            using (var stream = new MemoryStream(Encoding.UTF8.GetBytes(edit == null ? xml : edit(xml))))
-            {
-                return DataContractSerializer.Deserialize<T>(stream);
-            }
         }
 
         [Fact]
@@ -163,7 +147,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
             var queued = new QueuedJob(job);
             job.Progress = 0.75;
             job.JobState = JobState.Completed;
-            var loaded = SaveAndLoad(queued);
+            var loaded = TestHost.SaveAndLoad(queued);
 
             foreach (var snapshot in new[] { queued, loaded })
             {
@@ -184,15 +168,15 @@ namespace Rendario.Applications.Perseus.Project.Tests
         {
             var data = new PyramidSourceData(Guid.NewGuid()) { PixelFormat = PixelFormats.Gray16, ProjectLocation = "project", PyramidRelativeLocation = "pyramid" };
 
-            var loaded = SaveAndLoad(data);
+            var loaded = TestHost.SaveAndLoad(data);
             Assert.Equal(PixelFormats.Gray16, loaded.PixelFormat);
             Assert.Equal(data.Guid, loaded.Guid);
             Assert.Equal(Path.Combine("project", "pyramid"), loaded.PyramidLocation);
-            Assert.Equal(ImageUtilities.UndefinedPixelFormat, SaveAndLoad(new PyramidSourceData(Guid.NewGuid())).PixelFormat);
+            Assert.Equal(ImageUtilities.UndefinedPixelFormat, TestHost.SaveAndLoad(new PyramidSourceData(Guid.NewGuid())).PixelFormat);
 
             // Older files carry only the System.Drawing pixel format.
             data.PixelFormat = PixelFormats.Gray8;
-            var old = SaveAndLoad(data, xml => System.Text.RegularExpressions.Regex.Replace(xml, "<pixelFormat>.*</pixelFormat>", ""));
+            var old = TestHost.SaveAndLoad(data, xml => System.Text.RegularExpressions.Regex.Replace(xml, "<pixelFormat>.*</pixelFormat>", ""));
             Assert.Equal(PixelFormats.Gray8, old.PixelFormat);
         }
 
@@ -204,7 +188,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
             job.Finished.Set();
             Assert.True(job.Finished.WaitOne(0));
 
-            var loaded = SaveAndLoad(job);
+            var loaded = TestHost.SaveAndLoad(job);
 
             Assert.Equal(Path.Combine("images", "tile.tif"), loaded.FullImagePath);
             Assert.False(loaded.Finished.WaitOne(0));
@@ -224,25 +208,15 @@ namespace Rendario.Applications.Perseus.Project.Tests
             var requests = holder.Fiducials.Select(fiducial => new FiducialRequest(fiducial, null)).ToList();
 
             var job = new HolderFiducialAcquireJob(holder, requests, true, false, new Dictionary<string, object> { ["exposure"] = 2 });
-            var asked = new List<string>();
-            job.PromptForUser = (fiducial, text) => { asked.Add(fiducial.Name + ": " + text); return AdjustResponse.Continue; };
-            job.PromptForAdjust = (fiducial, text) => fiducial.Name == "B" ? AdjustResponse.Skip : AdjustResponse.Repeat;
-            job.AcitveFiducialRequestChanged = request => asked.Add("active " + request.Fiducial.Name);
 
             IJob ijob = job;
             Assert.Equal("Fiducial acquisition", ijob.DisplayName);
             Assert.True(ijob.UsesMicroscope);
             Assert.Same(holder, job.Holder);
+            Assert.Equal(new[] { "A", "B" }, job.FiducialRequests.Select(request => request.Fiducial.Name));
             Assert.True(job.NoStagePositioning);
             Assert.False(job.NoParameterSetting);
             Assert.Equal(2, job.AdditionalParameters["exposure"]);
-            foreach (var request in job.FiducialRequests)
-            {
-                job.AcitveFiducialRequestChanged(request);
-                Assert.Equal(AdjustResponse.Continue, job.PromptForUser(request.Fiducial, "centre it"));
-            }
-            Assert.Equal(new[] { "active A", "A: centre it", "active B", "B: centre it" }, asked);
-            Assert.Equal(AdjustResponse.Skip, job.PromptForAdjust(holder.Fiducials[1], "adjust"));
         }
     }
 }

@@ -82,16 +82,6 @@ namespace Rendario.Applications.Perseus.Project.Tests
             return info.PlaneDepth.ToBaseType().Meters * 1e6;
         }
 
-        private static T SaveAndLoad<T>(T value)
-        {
-            using (var stream = new MemoryStream())
-            {
-                DataContractSerializer.Serialize(stream, value);
-                stream.Position = 0;
-                return DataContractSerializer.Deserialize<T>(stream);
-            }
-        }
-
         [Fact]
         public void ANewLayerIsAGridOfQueuedTilesWithOneChannelAndAPreview()
         {
@@ -620,19 +610,19 @@ namespace Rendario.Applications.Perseus.Project.Tests
             selection.MaxRow = 2;
             var export = new TileLayerExport { AppVersion = new Version(2, 1), TileLayer = NewLayer(2, 1), PluginParameters = "<p/>" };
 
-            var wdCopy = (WdInterpolationData)SaveAndLoad(wd).Clone();
+            var wdCopy = (WdInterpolationData)TestHost.SaveAndLoad(wd).Clone();
             Assert.Equal(2, (double)wdCopy.StageLocation2.Y, 9);
             Assert.Equal(4, wdCopy.WorkingDistance2.GetValue(LinearUnit.Millimeters), 9);
-            Assert.Equal(3, SaveAndLoad(tilt).TiltCorrectionAngle.GetValue(AngleUnit.Degrees), 9);
-            var loadedSelection = SaveAndLoad(selection);
+            Assert.Equal(3, TestHost.SaveAndLoad(tilt).TiltCorrectionAngle.GetValue(AngleUnit.Degrees), 9);
+            var loadedSelection = TestHost.SaveAndLoad(selection);
             Assert.False(loadedSelection.IsEmpty);
             Assert.Equal(2, loadedSelection.MaxRow);
-            var loadedExport = SaveAndLoad(export);
+            var loadedExport = TestHost.SaveAndLoad(export);
             Assert.Equal(new Version(2, 1), loadedExport.AppVersion);
             Assert.Equal(export.TileLayer.Guid, loadedExport.TileLayer.Guid);
 
             // A loaded template reports the changes of its layer.
-            var loaded = SaveAndLoad(template);
+            var loaded = TestHost.SaveAndLoad(template);
             var changes = new List<string>();
             loaded.PropertyChanged += (s, e) => changes.Add(e.PropertyName);
             loaded.TileLayer.ShowGridLines = false;

@@ -253,6 +253,7 @@ namespace Rendario.Applications.Perseus.Project
         public void InitializeContent(string projectPath)
         {
             SetActivePluginInternal(holderService.CurrentHolderAcquisition?.PluginGuid, projectPath);
+            this.LoadLocalCalibration();
 
             if (this.HolderFormatVersion == null)
             {
