@@ -28,7 +28,7 @@ namespace Rendario.Types
         [DataMember]
         private double rawValue;
 
-        public static TQuantity Empty => FromRaw(0);
+        public static TQuantity Empty => Zero;
 
         public static TQuantity Zero => FromRaw(0);
 
