@@ -228,6 +228,11 @@ namespace Rendario.Applications.Perseus.Project {
 				metadata = new Dictionary<string, string>();
 
 			Initialize();
+
+			parentVisible = true;
+			foreach (var childLayer in Layers) {
+				childLayer.UpdateVisibilityFromParent(Visible);
+			}
 		}
 
 		protected virtual void Export(Stream stream) {

@@ -277,6 +277,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
         public void MeasurementPointsFollowTheLayersAlignment()
         {
             var layer = new MeasurementLayer(MeasurementType.Distance, new List<PointLength> { P(1e-3, 2e-3), P(3e-3, 1e-3) });
+            layer.StagePosition = At(5e-3, 6e-3);
             var turn = Matrix.Identity;
             turn.Rotate(90);
             turn.Translate(1e-3, 0);
@@ -289,23 +290,26 @@ namespace Rendario.Applications.Perseus.Project.Tests
             Assert.Equal(3e-3, layer.MeasurementPoints[1].Y.RawValue, 12);
             AssertRect(layer.GetVisibleBounds(), 2e-3, 1.5e-3, 2e-3, 1e-3, 0);
 
-            // Points set on the aligned layer are taken back to the original frame.
-            layer.MeasurementPoints = new List<PointLength> { P(1e-3, 0), P(1e-3, 4e-3) };
+            // Points set on the aligned layer are taken back to the original frame, however many there are.
+            layer.MeasurementPoints = new List<PointLength> { P(1e-3, 0), P(1e-3, 4e-3), P(1e-3, 2e-3) };
             AssertRect(layer.GetVisibleBounds(), 2e-3, 0, 4e-3, 0, 0);
             layer.TransformHistory.Clear();
             Assert.Equal(4e-3, layer.MeasurementPoints[1].X.RawValue, 12);
+            Assert.Equal(2e-3, layer.MeasurementPoints[2].X.RawValue, 12);
 
             var imported = SaveAndImport(layer, MeasurementLayer.Import);
             Assert.NotEqual(layer.Guid, imported.Guid);
             Assert.Equal(MeasurementType.Distance, imported.MeasurementType);
             AssertRect(imported.GetVisibleBounds(), 2e-3, 0, 4e-3, 0, 0);
             Assert.Equal(4e-3, imported.Measurement.PointList[1].X.RawValue, 12);
+            Assert.Equal(5e-3, (double)imported.StagePosition.X, 12);
 
             var progress = new List<double>();
             layer.CloneProgressChanged += (s, e) => progress.Add(e.Value);
             var clone = (MeasurementLayer)layer.Clone(null, null, null, CancellationToken.None);
             Assert.NotEqual(layer.Guid, clone.Guid);
             Assert.Equal(4e-3, clone.MeasurementPoints[1].X.RawValue, 12);
+            Assert.Equal(6e-3, (double)clone.StagePosition.Y, 12);
             Assert.Equal(2, progress.Count);
         }
     }

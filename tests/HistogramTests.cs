@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -51,6 +52,11 @@ namespace Rendario.Applications.Perseus.Project.Tests
             Assert.Equal(1600, histogram.GetPixelMin(10f));
             Assert.Equal(3200, histogram.GetPixelMax(10f, 10f));
             Assert.Equal(1601, histogram.GetPixelMax(90f, 10f));
+
+            // A clone equals its original, in a hash set too.
+            var clone = histogram.Clone();
+            Assert.Equal(histogram, clone);
+            Assert.Contains(clone, new HashSet<Histogram> { histogram });
         }
 
         [Fact]

@@ -134,6 +134,12 @@ namespace Rendario.Applications.Perseus.Project.Tests
             holder.SetActivePlugin(otherPlugin);
             Assert.False(holder.GetAlignmentSupported(out reason));
             Assert.Equal("The active plugin does not provide definition for fiducial Fiducial[3].", reason);
+
+            // A fiducial without a Guid is looked up by its name.
+            var byName = new HolderDefinition(Guid.NewGuid(), "By name", Matrix.Identity, new[] { new FiducialDefinition(Guid.Empty, "C", new PointLength(0, 0, LinearUnit.Meters)) }, new VectorObject[0]);
+            manager.RegisterPluginHolderDefinition(Plugin, byName.Guid, PluginDefinition(holderDefinition.FiducialDefinitions));
+            Assert.False(new HolderLayer(byName, project.FileSystemLocation).GetAlignmentSupported(out reason));
+            Assert.Equal("The active plugin does not provide definition for fiducial C.", reason);
         }
 
         [Fact]
@@ -200,6 +206,10 @@ namespace Rendario.Applications.Perseus.Project.Tests
             AssertAt(fiducial.InitialLocation, 0.0095, 0.0005);
             AssertAt(fiducial.LastLocationBase, 0.018, 0.020);
             Assert.True(File.Exists(Path.Combine(folder, "B.tiff")));
+
+            var info = TestHost.SaveAndLoad(new FiducialImageInfo { ImageBaseLocation = fiducial.LastLocationBase, FiducialOffset = new Point(0.25, 0.5) });
+            AssertAt(info.ImageBaseLocation, 0.018, 0.020);
+            Assert.Equal(new Point(0.25, 0.5), info.FiducialOffset);
         }
 
         [Fact]
@@ -224,6 +234,18 @@ namespace Rendario.Applications.Perseus.Project.Tests
             holderService.CurrentHolderAcquisition = new HolderAcquisition(Guid.NewGuid());
             Assert.Equal(next.GetDefinedOffset(), next.GetCurrentOffset());
             holderService.CurrentHolderAcquisition = new HolderAcquisition(Plugin);
+
+            // Another plugin made active has its own calibration and offset (none here); the first gets its own back.
+            var otherPlugin = Guid.NewGuid();
+            holderService.CurrentHolderAcquisition = new HolderAcquisition(otherPlugin);
+            next.SetActivePlugin(otherPlugin);
+            Assert.False(next.Calibrated);
+            Assert.False(next.LocalOffsetAvailable);
+            Assert.Equal(Translation(0.5, 0.5), next.GetCurrentOffset());
+            holderService.CurrentHolderAcquisition = new HolderAcquisition(Plugin);
+            next.SetActivePlugin(Plugin);
+            Assert.True(next.Calibrated);
+            Assert.Equal(new Matrix(1, 0, 0, 1, 0.011, 0.02), next.GetCurrentOffset());
 
             next.DeleteLocalCalibration();
             next.DeleteLocalOffset();

@@ -165,6 +165,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
             Assert.Equal(0.001, tiff.HorizontalFieldWidth.RawValue, 12);
             Assert.Equal(0.0005, tiff.VerticalFieldWidth.RawValue, 12);
             Assert.Equal(0.002, stream.VerticalFieldWidth.RawValue, 12);
+            Assert.Equal(0.002, stream.TotalVfw.RawValue, 12);
             var bounds = stream.GetVisibleBounds();
             Assert.Equal(0.002, bounds.Height.Meters, 12);
 
@@ -198,6 +199,13 @@ namespace Rendario.Applications.Perseus.Project.Tests
             Assert.Throws<ArgumentOutOfRangeException>(() => layer.GetPlaneInfo(-1));
             var bounds = layer.GetVisibleBounds();
             Assert.Equal(new[] { 0.01, 0.02, 0.004, 0.003 }, new[] { bounds.X.Meters, bounds.Y.Meters, bounds.Width.Meters, bounds.Height.Meters });
+            Assert.Equal(0.003, layer.TotalVfw.RawValue, 12);
+
+            // Aligned by a transform, and no longer once it is undone.
+            layer.TransformHistory.Add(new TransformData(new Matrix(1, 0, 0, 1, 3, 4), "move"));
+            Assert.True(layer.IsAligned);
+            layer.TransformHistory.Clear();
+            Assert.False(layer.IsAligned);
 
             var source = new PerseusProject(TestHost.NewFolder());
             var target = new PerseusProject(TestHost.NewFolder());

@@ -94,6 +94,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
             group.Metadata["operator"] = "ada";
             var annotation = new AnnotationLayer { DisplayName = "Area", Notes = "grain", Visible = false };
             annotation.TransformHistory.Add(new TransformData(new Matrix(2, 0, 0, 2, 1, 1), "scale"));
+            annotation.Layers.Add(new AnnotationLayer());
             group.Layers.Add(annotation);
 
             LayerGroup loaded;
@@ -115,6 +116,18 @@ namespace Rendario.Applications.Perseus.Project.Tests
             Assert.False(child.Visible);
             Assert.Equal(new Matrix(2, 0, 0, 2, 1, 1), child.TransformHistory.Single().Transform);
             Assert.Equal(child.Guid.ToString(), child.MetaDataLocation);
+
+            // Each layer hears again whether its parent is shown: the group is, the hidden area is not.
+            Assert.True(child.ParentVisible);
+            Assert.False(child.Layers.Single().ParentVisible);
+            loaded.Visible = false;
+            loaded.Visible = true;
+            Assert.True(child.ParentVisible);
+            // So does a hidden group, or a layer, loaded on its own.
+            var hiddenGroup = new LayerGroup { Visible = false };
+            hiddenGroup.Layers.Add(new AnnotationLayer());
+            Assert.False(TestHost.SaveAndLoad(hiddenGroup).Layers.Single().ParentVisible);
+            Assert.True(TestHost.SaveAndLoad(new AnnotationLayer()).ParentVisible);
 
             // The loaded tree is live again: a layer added later hears the group's visibility.
             var later = new AnnotationLayer();

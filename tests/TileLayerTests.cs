@@ -237,10 +237,15 @@ namespace Rendario.Applications.Perseus.Project.Tests
             Assert.Equal(new[] { "Tile_r1_c1_p0_ch0_t0.tif", "Tile_r2_c2_p0_ch0_t0.tif" }, files);
             Assert.Equal("Tile_r0_c0_p0_ch0_t0.tif", File.ReadAllText(layer.GetFullTileName(folder, "Tile_r1_c1_p0_ch0_t0.tif")));
 
-            // Dropping the last row and column loses an acquired tile: the user is asked; a cancel changes nothing.
+            // Dropping the last row and column loses an acquired tile: the user is asked; a cancel changes nothing
+            // but still ends the resize it began.
+            int begun = 0, finished = 0;
+            layer.ResizeBegin += (s, e) => begun++;
+            layer.ResizeFinished += (s, e) => finished++;
             dialogs.Answer = Result.Cancel;
             layer.Resize(null, 2, 2, false, false, false, project);
             Assert.Equal(3u, layer.Columns);
+            Assert.Equal(new[] { 1, 1 }, new[] { begun, finished });
             Assert.True(File.Exists(layer.GetFullTileName(folder, "Tile_r2_c2_p0_ch0_t0.tif")));
             var asked = (MessageBoxDialog)dialogs.ShownDialogs.Single();
             Assert.Contains("delete 1 tiles", asked.Message);
@@ -279,8 +284,7 @@ namespace Rendario.Applications.Perseus.Project.Tests
             // The mask turns with the layer.
             small.LayerRotation = new Angle(90, AngleUnit.Degrees);
             Assert.Equal("QQ./Q../...", Queued(small));
-            // A polygon wholly inside one tile (a new polygon takes effect once the old mask is cleared).
-            small.ClearMask();
+            // A new polygon, wholly inside one tile, takes the place of the old one.
             small.ApplyPolygonMask(new[] { new Point(-5e-6, -5e-6), new Point(5e-6, -5e-6), new Point(0, 5e-6) }).Wait();
             Assert.Equal(".../.Q./...", Queued(small));
 

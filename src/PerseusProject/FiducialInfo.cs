@@ -90,7 +90,7 @@ namespace Rendario.Applications.Perseus.Project
             }
             else
             {
-                this.PluginDefinition = this.Holder.PluginHolderDefinition.FiducialDefinitions.Values.First(def => def.Name == this.Name);
+                this.PluginDefinition = this.Holder.PluginHolderDefinition.FiducialDefinitions.Values.FirstOrDefault(def => def.Name == this.Name);
             }
         }
 
@@ -577,6 +577,8 @@ namespace Rendario.Applications.Perseus.Project
         public void SetFiducialImage(ImageLayer newFiducialLayer)
         {
             this.Holder.RemoveFiducialLayer(this.fiducialLayer);
+            if (this.fiducialLayer != newFiducialLayer)
+                this.fiducialLayer?.Dispose();
 
             if (newFiducialLayer != null)
             {

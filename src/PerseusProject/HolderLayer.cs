@@ -243,6 +243,7 @@ namespace Rendario.Applications.Perseus.Project
         {
             var projectPath = applicationService.CurrentProject.FileSystemLocation;
             SetActivePluginInternal(pluginGuid, projectPath);
+            this.LoadLocalCalibration();
 
             foreach (var fiducial in Fiducials)
             {

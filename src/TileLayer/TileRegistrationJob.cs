@@ -48,6 +48,12 @@ namespace Rendario.Applications.Perseus.Project
             this.RegistrationChannelIndex = channelIndex;
         }
 
+        [System.Runtime.Serialization.OnDeserializing]
+        private void OnDeserializing(System.Runtime.Serialization.StreamingContext context)
+        {
+            RegistrationChannelIndex = -1;
+        }
+
         [System.Runtime.Serialization.OnDeserialized]
         private void OnDeserialized(System.Runtime.Serialization.StreamingContext context)
         {

@@ -95,9 +95,7 @@ namespace Rendario.Applications.Perseus.Project
 
 			if (fontFormat != null)
 			{
-				fontFormat.PropertyChanged += new PropertyChangedEventHandler(((object o, PropertyChangedEventArgs e) => {
-					OnPropertyChanged($"{nameof(FontFormat)}:{e.PropertyName}");
-				}));
+				fontFormat.PropertyChanged += FontFormatPropertyChanged;
 			}
 			PropertyChanged += this_PropertyChanged;
 
@@ -332,10 +330,11 @@ namespace Rendario.Applications.Perseus.Project
 			{
 				if (fontFormat != value)
 				{
+					if (fontFormat != null)
+						fontFormat.PropertyChanged -= FontFormatPropertyChanged;
 					fontFormat = value;
-					fontFormat.PropertyChanged += new PropertyChangedEventHandler(((object o, PropertyChangedEventArgs e) => {
-						OnPropertyChanged($"{nameof(FontFormat)}:{e.PropertyName}");
-					}));
+					if (fontFormat != null)
+						fontFormat.PropertyChanged += FontFormatPropertyChanged;
 					OnPropertyChanged(nameof(FontFormat));
 				}
 			}

@@ -57,12 +57,13 @@ namespace Rendario.Applications.Perseus.Project
 			this.measurementType = measurementType;
 			this.measurementPoints = points ?? (new List<PointLength> ());
 
-			StagePosition = new Position
-								{
-									X = new Length (0.0),
-									Y = new Length (0.0),
-									R = new Angle(0.0)
-								};
+			if (stagePosition == Position.Empty)
+				StagePosition = new Position
+									{
+										X = new Length (0.0),
+										Y = new Length (0.0),
+										R = new Angle(0.0)
+									};
 			if (this.originalPoints == null)
 			{
 				this.originalPoints = new List<Point> ();
@@ -76,13 +77,17 @@ namespace Rendario.Applications.Perseus.Project
 
 			if (fontFormat != null)
 			{
-				this.fontFormat.PropertyChanged
-					+= ( o, e ) => OnPropertyChanged ("FontFormat:" + e.PropertyName);
+				this.fontFormat.PropertyChanged += FontFormatPropertyChanged;
 			}
 
 			this.PropertyChanged += this_PropertyChanged;
 
 			UpdateCanRotate ();
+		}
+
+		private void FontFormatPropertyChanged (object sender, System.ComponentModel.PropertyChangedEventArgs e)
+		{
+			OnPropertyChanged ("FontFormat:" + e.PropertyName);
 		}
 
 		private void this_PropertyChanged (object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -250,12 +255,13 @@ namespace Rendario.Applications.Perseus.Project
 			// Back out transforms to set original points
 			var inverseMatrix = TransformHistory.Aggregate ();
 			inverseMatrix.Invert ();
+			originalPoints = new List<Point> ();
 			for (int i = 0; i < measurementPoints.Count; i++)
 			{
 				var point = new Point (
 				 measurementPoints[i].X.GetValue (LinearUnit.Meters),
 				 measurementPoints[i].Y.GetValue (LinearUnit.Meters));
-				originalPoints[i] = inverseMatrix.Transform (point);
+				originalPoints.Add (inverseMatrix.Transform (point));
 			}
 		}
 
@@ -317,9 +323,11 @@ namespace Rendario.Applications.Perseus.Project
 			{
 				if (fontFormat != value)
 				{
+					if (fontFormat != null)
+						fontFormat.PropertyChanged -= FontFormatPropertyChanged;
 					fontFormat = value;
-					fontFormat.PropertyChanged
-						+= ( o, e ) => OnPropertyChanged ("FontFormat:" + e.PropertyName);
+					if (fontFormat != null)
+						fontFormat.PropertyChanged += FontFormatPropertyChanged;
 					OnPropertyChanged ("FontFormat");
 				}
 			}
@@ -341,6 +349,7 @@ namespace Rendario.Applications.Perseus.Project
 				if(canRotate != value)
 				{
 					canRotate = value;
+					CanRotateChanged?.Invoke (this, EventArgs.Empty);
 					OnPropertyChanged ("CanRotate");
 				}
 			}
@@ -381,7 +390,7 @@ namespace Rendario.Applications.Perseus.Project
 		{
 			this.CloneProgressChanged?.Invoke (this, new EventArgs<double> (0));
 			var clone = Copy ();
-			this.CloneProgressChanged?.Invoke (this, new EventArgs<double> (0));
+			this.CloneProgressChanged?.Invoke (this, new EventArgs<double> (100));
 			return clone;
 		}
 

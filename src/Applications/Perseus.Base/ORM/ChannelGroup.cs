@@ -40,6 +40,7 @@ namespace Rendario.Applications.Perseus.Project
 		{
 			this.DisplayName = other.DisplayName;
 			this.IsVisible = other.IsVisible;
+			this.IsExpanded = other.IsExpanded;
 			this.metaData = other.metaData == null ? null : other.metaData.ToDictionary(x => x.Key, x => x.Value);
 		}
 		

@@ -52,6 +52,9 @@ namespace Rendario.Applications.Perseus.Project
         {
             if (e.PropertyName == nameof(JobState))
             {
+                TileLayer.PropertyChanged -= TileLayer_PropertyChanged;
+                if (this.JobState != JobState.Completed)
+                    TileLayer.PropertyChanged += TileLayer_PropertyChanged;
                 this.UpdateJobState();
             }
         }

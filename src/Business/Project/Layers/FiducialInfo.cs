@@ -32,7 +32,7 @@ namespace Rendario.Applications.Perseus.Project
         }
     }
 
-    [DataContract(IsReference = true)]
+    [DataContract]
     public struct FiducialImageInfo
     {
         /// <summary>Absolute location of the image based on the base location and offset.

@@ -115,7 +115,7 @@ namespace Rendario.Applications.Perseus.Project
 
         public override int GetHashCode()
         {
-            return base.GetHashCode() ^ (this.PixelMin + (this.PixelMax << 16));
+            return this.NumValues.GetHashCode() ^ (this.PixelMin + (this.PixelMax << 16));
         }
 
         [OnDeserialized]
@@ -293,7 +293,7 @@ namespace Rendario.Applications.Perseus.Project
                 if (remainingPixels < 0)
                 {
                     //make sure PixelMax is not less than PixelMin
-                    return (ushort)Math.Max(MinPixelIntensity + (i * (long)(MaxPixelIntensity - MinPixelIntensity)) / (this.numBins - 1), GetPixelMin(blackTailPercent) + 1);
+                    return (ushort)Math.Min(Math.Max(MinPixelIntensity + (i * (long)(MaxPixelIntensity - MinPixelIntensity)) / (this.numBins - 1), GetPixelMin(blackTailPercent) + 1), ushort.MaxValue);
                 }
             }
             return this.MinPixelIntensity;

@@ -20,7 +20,8 @@ namespace Rendario.Applications.Perseus.Project
 
     public override bool Equals( object obj )
     {
-      return ( (OptomizeJob)obj ).TileLayer.Guid == this.TileLayer.Guid;
+      var other = obj as OptomizeJob;
+      return other != null && other.TileLayer.Guid == this.TileLayer.Guid;
     }
 
     public override int GetHashCode()

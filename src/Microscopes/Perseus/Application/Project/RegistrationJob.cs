@@ -50,6 +50,9 @@ namespace Rendario.Applications.Perseus.Project
         {
             if (e.PropertyName == nameof(JobState))
             {
+                TileLayer.PropertyChanged -= TileLayer_PropertyChanged;
+                if (JobState != JobState.NotActive)
+                    TileLayer.PropertyChanged += TileLayer_PropertyChanged;
                 UpdateJobState();
             }
         }

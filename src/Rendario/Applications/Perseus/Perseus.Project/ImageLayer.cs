@@ -91,7 +91,7 @@ namespace Rendario.Applications.Perseus.Project
         }
         protected void LoadImage(string filePath, bool readMetadata)
         {
-            bool isTiff = Path.GetExtension(filePath).ToLower().StartsWith(".tif");
+            bool isTiff = Path.GetExtension(filePath).ToLowerInvariant().StartsWith(".tif");
             if ( isTiff )
             {
                 if (readMetadata)

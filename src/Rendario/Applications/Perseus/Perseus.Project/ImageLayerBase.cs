@@ -130,7 +130,7 @@ namespace Rendario.Applications.Perseus.Project
             get { return HorizontalFieldWidth; }
         }
 
-        public Length TotalVfw
+        public virtual Length TotalVfw
         {
             get { return new Length(Image.Height * (this.HorizontalFieldWidth.RawValue / Image.Width), LinearUnit.Meters); }
         }
@@ -292,7 +292,7 @@ namespace Rendario.Applications.Perseus.Project
                 RIPL RIPL = new RIPL();
                 RawImage normalized = RIPL.Basic.Normalize(rawImage);
                 rawImage.Dispose();
-                RawImage recoded = RIPL.Conversions.Recode(normalized, new RawImage.DescriptorData(rawImage.Descriptor.Width, rawImage.Descriptor.Height, 8, rawImage.Descriptor.Encoding));
+                RawImage recoded = RIPL.Conversions.Recode(normalized, new RawImage.DescriptorData(normalized.Descriptor.Width, normalized.Descriptor.Height, 8, normalized.Descriptor.Encoding));
                 normalized.Dispose();
                 return recoded;
             }

@@ -82,7 +82,7 @@ namespace Rendario.Applications.Perseus.Project
 
             if (!string.IsNullOrEmpty(sourceImagePath))
             {
-                bool isTiff = Path.GetExtension(sourceImagePath).ToLower().StartsWith(".tif");
+                bool isTiff = Path.GetExtension(sourceImagePath).ToLowerInvariant().StartsWith(".tif");
                 if (isTiff)
                 {
                     TryReadRendarioImageMetadata(sourceImagePath);
@@ -270,11 +270,13 @@ namespace Rendario.Applications.Perseus.Project
 
         public override System.Drawing.Image Image { get { return null; } }
 
+        public override Length TotalVfw { get { return VerticalFieldWidth; } }
+
         #endregion
 
         protected override void UpdateIsAligned()
         {
-            if (!IsAligned) // Only if not aligned from metadata.
+            if (!AlignedFromMetaData) // Only if not aligned from metadata.
             {
                 base.UpdateIsAligned();
             }
@@ -292,8 +294,8 @@ namespace Rendario.Applications.Perseus.Project
             var maxPlaneIndex = NumPlanes - 1;
             if (planeIndex < 0 || planeIndex > maxPlaneIndex)
             {
-                throw new ArgumentOutOfRangeException(string.Format("Cannot set the plane info, plane index {0} out of range: 0 - {1}",
-                    planeIndex, maxPlaneIndex), "planeIndex");
+                throw new ArgumentOutOfRangeException("planeIndex", string.Format("Cannot set the plane info, plane index {0} out of range: 0 - {1}",
+                    planeIndex, maxPlaneIndex));
             }
             var planeInfo = new PlaneInfo
             {
@@ -309,8 +311,8 @@ namespace Rendario.Applications.Perseus.Project
             var maxPlaneIndex = NumPlanes - 1;
             if (planeIndex < 0 || planeIndex > maxPlaneIndex)
             {
-                throw new ArgumentOutOfRangeException(string.Format("Cannot set the plane info, plane index {0} out of range: 0 - {1}",
-                    planeIndex, maxPlaneIndex), "planeIndex");
+                throw new ArgumentOutOfRangeException("planeIndex", string.Format("Cannot set the plane info, plane index {0} out of range: 0 - {1}",
+                    planeIndex, maxPlaneIndex));
             }
             PlaneInfo result;
             this.PlaneInfos.TryGetValue(planeIndex, out result);

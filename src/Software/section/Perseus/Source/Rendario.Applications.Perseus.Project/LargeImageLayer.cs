@@ -126,6 +126,8 @@ namespace Rendario.Applications.Perseus.Project
         [DataMember]
         public Length VerticalFieldWidth { get; set; }
 
+        public override Length TotalVfw { get { return VerticalFieldWidth; } }
+
         #endregion // Properties
 
         #region Construction
@@ -221,7 +223,7 @@ namespace Rendario.Applications.Perseus.Project
         /// <param name="fullFilePath"> full file path of the image </param>
         private void LoadImage(string fullFilePath)
         {
-            if (Path.GetExtension(fullFilePath).ToLower().StartsWith(".tif")) // .tiff etc.
+            if (Path.GetExtension(fullFilePath).ToLowerInvariant().StartsWith(".tif")) // .tiff etc.
             {
                 TryReadRendarioImageMetadata(fullFilePath);
 

@@ -126,6 +126,12 @@ namespace Rendario.Applications.Perseus.Project
 
             Layers.CollectionChanged += Layers_CollectionChanged;
             InitMetaDataLocation();
+
+            parentVisible = true;
+            foreach (var layer in Layers)
+            {
+                layer.UpdateVisibilityFromParent(Visible);
+            }
         }
 
         /// <summary>

@@ -113,6 +113,12 @@ namespace Rendario.Applications.Perseus.Project
 
         private void ChannelDefinition_Changed(object sender, EventArgs e)
         {
+            if (!channelDefinitions.Contains((ChannelDefinition)sender))
+            {
+                // Removed by a Reset, which names no old items.
+                ((ChannelDefinition)sender).Changed -= ChannelDefinition_Changed;
+                return;
+            }
             OnPropertyChanged("ChannelDefinitions.ChangesApplied");
         }
 

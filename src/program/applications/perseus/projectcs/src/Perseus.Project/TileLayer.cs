@@ -1540,6 +1540,7 @@ namespace Rendario.Applications.Perseus.Project
                     {
                         if (!CanResizeTileLayerAcquired(newTiles.GetLength(0), newTiles.GetLength(1), dX, dY, out nbTilesDeleted))
                         {
+                            OnResizeFinished(left, up, columns, rows);
                             return;
                         }
                     }
@@ -1939,7 +1940,8 @@ namespace Rendario.Applications.Perseus.Project
 
             var scaleFactor = (float)(100 / Math.Min(TileHfw.RawValue, TileVfw.RawValue));
 
-            var graphics = Graphics.FromImage(new Bitmap(1, 1));
+            var bitmap = new Bitmap(1, 1);
+            var graphics = Graphics.FromImage(bitmap);
 
             var ellipse = new GraphicsPath();
             ellipse.AddEllipse((float)ellipseArea.X.RawValue * scaleFactor, (float)ellipseArea.Y.RawValue * scaleFactor, (float)ellipseArea.Width.RawValue * scaleFactor,
@@ -1961,12 +1963,16 @@ namespace Rendario.Applications.Perseus.Project
                             (float)rect.Height.RawValue * scaleFactor));
 
                         Tiles[x, y].Queued = !(region.IsEmpty(graphics));
+                        region.Dispose();
                     }
                 }
             }
             finally
             {
                 SuspendTileUpdates = false;
+                ellipse.Dispose();
+                graphics.Dispose();
+                bitmap.Dispose();
             }
         }
 
@@ -1977,6 +1983,8 @@ namespace Rendario.Applications.Perseus.Project
                 if (polygonShape != null)
                     polygonMask = CreatePolygonOffsetCollection(polygonShape);
 
+                if (MaskShape == MaskShape.Polygon)
+                    ApplyPolygonMask_Internal();
                 MaskShape = MaskShape.Polygon;
             });
         }
@@ -2092,7 +2100,7 @@ namespace Rendario.Applications.Perseus.Project
                 for (var iCol = 0; iCol < Columns; iCol++)
                 {
                     //a tile is queued if it is fully contained in any of the grid polygons
-                    Parallel.For(0, (int)Rows, r =>
+                    for (var r = 0; r < Rows; r++)
                     {
                         var tilePolygon = GetTransformTilePolygon(pos, r, iCol);
 
@@ -2108,7 +2116,7 @@ namespace Rendario.Applications.Perseus.Project
                         }
 
                         Tiles[iCol, r].Queued = shouldQueue;
-                    });
+                    }
                 }
 
                 MaskShape = MaskShape.Grid;
