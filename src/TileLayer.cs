@@ -358,9 +358,9 @@ namespace Rendario.Applications.Perseus.Project
 
         public override FovRectangle GetVisibleBounds()
         {
-            var width = new Length((double)Origin.X, LinearUnit.Meters);
-            var height = new Length((double)Origin.Y, LinearUnit.Meters);
-            return FovRectangleFactory.Create(width, height, TotalHfw, TotalVfw, StagePosition.GetRotation(), LayerRotation);
+            var centerPositionX = new Length((double)Origin.X, LinearUnit.Meters);
+            var centerPositionY = new Length((double)Origin.Y, LinearUnit.Meters);
+            return FovRectangleFactory.Create(centerPositionX, centerPositionY, TotalHfw, TotalVfw, StagePosition.GetRotation(), LayerRotation);
         }
 
         #endregion
