@@ -427,9 +427,7 @@ namespace Rendario.Applications.Perseus.Project
 
         IDragLayer IDragLayer.Copy()
         {
-            var layer = Copy();
-
-            return layer;
+            return Copy();
         }
 
         public TileLayer Copy(bool reset = true, bool assignNewGuid = true, bool assignNewChannelGuids = true, Guid? newPluginGuid = null)
@@ -2770,8 +2768,7 @@ namespace Rendario.Applications.Perseus.Project
                 {
                     for (var row = 0; row < tiles.GetLength(1); row++)
                     {
-                        var tilesGetLengthZero = tiles.GetLength(0);
-                        tiles[column, row] = tilesForSerialization[column + tilesGetLengthZero * row];
+                        tiles[column, row] = tilesForSerialization[column + tiles.GetLength(0) * row];
                     }
                 }
 
