@@ -2365,17 +2365,17 @@ namespace Rendario.Applications.Perseus.Project
                     }
                 }
 
-                bool noImageToChannel = false;
+                bool hasImageLeft = false;
                 int lastPlaneIndex = FirstPlaneIndex + Planes - 1;
-                for (int checkPlane = FirstPlaneIndex; checkPlane <= lastPlaneIndex && !noImageToChannel; checkPlane++)
+                for (int checkPlane = FirstPlaneIndex; checkPlane <= lastPlaneIndex && !hasImageLeft; checkPlane++)
                 {
-                    for (int i = 0; i < ChannelDefinitions.Count && !noImageToChannel; i++)
+                    for (int i = 0; i < ChannelDefinitions.Count && !hasImageLeft; i++)
                     {
                         try
                         {
                             if (!String.IsNullOrEmpty(tile.GetImageFilename(i, checkPlane, TimeFrames-1)))
                             {
-                                noImageToChannel = true;
+                                hasImageLeft = true;
                                 break;
                             }
                         }
@@ -2386,7 +2386,7 @@ namespace Rendario.Applications.Perseus.Project
                     }
                 }
 
-                if (!noImageToChannel)
+                if (!hasImageLeft)
                 {
                     tile.Queued = true;
                     tile.Acquired = false;
