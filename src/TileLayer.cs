@@ -3236,20 +3236,20 @@ namespace Rendario.Applications.Perseus.Project
         private void UpdateTilesAcquired()
         {
             bool haveAnyAcquired = false;
-            bool haveAllQueued = true;
+            bool haveAllAcquired = true;
 
             foreach (TileData tile in Tiles)
             {
                 haveAnyAcquired |= tile.Acquired;
-                haveAllQueued &= !tile.Queued && !tile.InProgress;
+                haveAllAcquired &= !tile.Queued && !tile.InProgress;
 
-                if (haveAnyAcquired && !haveAllQueued)
+                if (haveAnyAcquired && !haveAllAcquired)
                 {
                     break;
                 }
             }
 
-            AllTilesAreAcquired = haveAllQueued;
+            AllTilesAreAcquired = haveAllAcquired;
             HasAcquiredTiles = haveAnyAcquired;
 
             if (!hasAcquiredTiles)
@@ -3260,18 +3260,18 @@ namespace Rendario.Applications.Perseus.Project
 
         private void UpdateAllTilesAcquired()
         {
-            bool haveAllQueued = true;
+            bool haveAllAcquired = true;
 
             foreach (TileData tile in Tiles)
             {
                 if (tile.Queued || tile.InProgress)
                 {
-                    haveAllQueued = false;
+                    haveAllAcquired = false;
                     break;
                 }
             }
 
-            AllTilesAreAcquired = haveAllQueued;
+            AllTilesAreAcquired = haveAllAcquired;
         }
 
         private void UpdateHasAcquiredTiles()
