@@ -17,7 +17,7 @@ namespace Rendario.Applications.Perseus.Project
 
         public TileLayerMask(TileLayer tileLayer)
         {
-            var centralPosition = new PointLength((double)(Rendario.Common.Quantities.Quantity)tileLayer.Origin.X, (double)(Rendario.Common.Quantities.Quantity)tileLayer.Origin.Y, LinearUnit.Meters);
+            var centralPosition = new PointLength((double)tileLayer.Origin.X, (double)tileLayer.Origin.Y, LinearUnit.Meters);
 
             totalSize = new SizeLength(tileLayer.TotalHfw, tileLayer.TotalVfw);
             tileSize = new SizeLength(tileLayer.TileHfw, tileLayer.TileVfw);
