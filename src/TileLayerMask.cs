@@ -46,8 +46,7 @@ namespace Rendario.Applications.Perseus.Project
 
         public PointLength GetCentralPos()
         {
-            var result = new PointLength(totalSize.Width / 2, totalSize.Height / 2) + topLeftPosition;
-            return result;
+            return new PointLength(totalSize.Width / 2, totalSize.Height / 2) + topLeftPosition;
         }
 
         public void SetSize(SizeLength newSize)
