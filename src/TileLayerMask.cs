@@ -112,32 +112,32 @@ namespace Rendario.Applications.Perseus.Project
                             tileLayer.Tiles[i, j].Queued = true;
                     return;
                 }
-                var maskResult = new TileLayerMask(tileLayer);
-                var intersectionSize = maskResult.tileSize.Width - maskResult.tileStep.Width;
-                var intersectionHeight = maskResult.tileSize.Height - maskResult.tileStep.Height;
+                var layerMask = new TileLayerMask(tileLayer);
+                var intersectionWidth = layerMask.tileSize.Width - layerMask.tileStep.Width;
+                var intersectionHeight = layerMask.tileSize.Height - layerMask.tileStep.Height;
 
                 for (int i = 0; i < tileLayer.Columns; i++)
                     for (int j = 0; j < tileLayer.Rows; j++)
                         tileLayer.Tiles[i, j].Queued = false;
                 
-                var pixelSize = new Length(topLeftPosition.X.RawValue, topLeftPosition.X.DefaultUnit);
+                var columnLeft = new Length(topLeftPosition.X.RawValue, topLeftPosition.X.DefaultUnit);
 
                 for (int i = 0; i < mask.GetLength(0); i++)
                 {
-                    int firstX = (int)((pixelSize + 0.001 * tileSize.Width - maskResult.topLeftPosition.X) / maskResult.tileStep.Width);
-                    int lastX = (int)((pixelSize + 0.999 * tileSize.Width - maskResult.topLeftPosition.X - intersectionSize) / maskResult.tileStep.Width);
+                    int firstX = (int)((columnLeft + 0.001 * tileSize.Width - layerMask.topLeftPosition.X) / layerMask.tileStep.Width);
+                    int lastX = (int)((columnLeft + 0.999 * tileSize.Width - layerMask.topLeftPosition.X - intersectionWidth) / layerMask.tileStep.Width);
 
                     if (firstX < 0) firstX = 0;
                     if (lastX >= tileLayer.Columns) lastX = (int)tileLayer.Columns - 1;
                     if (firstX <= lastX)
                     {
-                        Length pixelHeight = new Length(topLeftPosition.Y.RawValue, topLeftPosition.Y.DefaultUnit);
+                        Length rowTop = new Length(topLeftPosition.Y.RawValue, topLeftPosition.Y.DefaultUnit);
                         for (int j = 0; j < mask.GetLength(1); j++)
                         {
                             if (mask[i, j])
                             {
-                                int firstY = (int)((pixelHeight + 0.001 * tileSize.Height - maskResult.topLeftPosition.Y) / maskResult.tileStep.Height);
-                                int lastY = (int)((pixelHeight + 0.999 * tileSize.Height - maskResult.topLeftPosition.Y - intersectionHeight) / maskResult.tileStep.Height);
+                                int firstY = (int)((rowTop + 0.001 * tileSize.Height - layerMask.topLeftPosition.Y) / layerMask.tileStep.Height);
+                                int lastY = (int)((rowTop + 0.999 * tileSize.Height - layerMask.topLeftPosition.Y - intersectionHeight) / layerMask.tileStep.Height);
                                 if (firstY < 0) firstY = 0;
                                 if (lastY >= tileLayer.Rows) lastY = (int)tileLayer.Rows - 1;
                                 if (firstY <= lastY)
@@ -145,10 +145,10 @@ namespace Rendario.Applications.Perseus.Project
                                         for (int y = firstY; y <= lastY; y++)
                                             tileLayer.Tiles[x, y].Queued = true;
                             }
-                            pixelHeight = pixelHeight + tileStep.Height;
+                            rowTop = rowTop + tileStep.Height;
                         }
                     }
-                    pixelSize = pixelSize + tileStep.Width;
+                    columnLeft = columnLeft + tileStep.Width;
                 }
             }
             finally
