@@ -374,9 +374,9 @@ namespace Rendario.Applications.Perseus.Project
 		{
 			if (channel < 0 || channel >= TileLayer.ChannelDefinitions.Count)
 				throw new ArgumentOutOfRangeException("channel", string.Format("Channel index must be in interval (0, {0}). Instead it is {1}.", TileLayer.ChannelDefinitions.Count, channel));
-			int lastFrame = TileLayer.FirstPlaneIndex + TileLayer.Planes - 1;
-			if (plane < TileLayer.FirstPlaneIndex || plane > lastFrame)
-				throw new ArgumentOutOfRangeException("plane", string.Format("Plane index must be in interval ({0}, {1}). Instead it is {2}.", TileLayer.FirstPlaneIndex, lastFrame, plane));
+			int lastPlane = TileLayer.FirstPlaneIndex + TileLayer.Planes - 1;
+			if (plane < TileLayer.FirstPlaneIndex || plane > lastPlane)
+				throw new ArgumentOutOfRangeException("plane", string.Format("Plane index must be in interval ({0}, {1}). Instead it is {2}.", TileLayer.FirstPlaneIndex, lastPlane, plane));
 			if (timeFrame < 0 || timeFrame >= TileLayer.TimeFrames)
 				throw new ArgumentOutOfRangeException("timeFrame", string.Format("Timeframe index must be in interval (0, {0}). Instead it is {1}.", TileLayer.TimeFrames, timeFrame));
 			return tileImageRecordsList.Find(rec =>
