@@ -20,8 +20,7 @@ namespace Rendario.Applications.Perseus.Project {
 		public static System.Windows.Media.Matrix Aggregate(this IList<TransformData> self) {
 			var transform = System.Windows.Media.Matrix.Identity;
 			foreach (var td in self) {
-				var mat = td.Transform;
-				transform.Append(mat);
+				transform.Append(td.Transform);
 			}
 			return transform;
 		}
