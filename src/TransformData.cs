@@ -26,15 +26,15 @@ namespace Rendario.Applications.Perseus.Project {
 		}
 
 		public static int LatestNumberOfPoints(this IList<TransformData> self) {
-			var nom = 0;
+			var count = 0;
 			for (var i = self.Count - 1; i >= 0; i--) {
 				var td = self[i];
 				if (td.Points != null && td.Points.Count > 0) {
-					nom = td.Points.Count;
+					count = td.Points.Count;
 					break;
 				}
 			}
-			return nom;
+			return count;
 		}
 
 		public static IList<PointMapping> LatestPoints(this IList<TransformData> self) {
