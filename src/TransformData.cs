@@ -144,7 +144,7 @@ namespace Rendario.Applications.Perseus.Project {
 				var endScope = points[1].MicroscopeD;
 				var endSx = endScope.X;
 				var endSy = endScope.Y;
-				double widthRx, heightRy, widthSx, heightSy;
+				double thirdRx, thirdRy, thirdSx, thirdSy;
 
 				if (points.Count == 2) {
 					// Third point derived by rotating the second point 90 degrees about the first point
@@ -154,28 +154,28 @@ namespace Rendario.Applications.Perseus.Project {
 					var widthS = endSx - beginSx;
 					var heightS = endSy - beginSy;
 
-					widthRx = beginRx - height;
-					heightRy = beginRy + width;
+					thirdRx = beginRx - height;
+					thirdRy = beginRy + width;
 
-					widthSx = beginSx - heightS;
-					heightSy = beginSy + widthS;
+					thirdSx = beginSx - heightS;
+					thirdSy = beginSy + widthS;
 				}
 				else {
 					// 3 point alignment, full affine matrix
 					var ptRef = points[2].ReferenceD;
-					widthRx = ptRef.X;
-					heightRy = ptRef.Y;
+					thirdRx = ptRef.X;
+					thirdRy = ptRef.Y;
 					var ptS = points[2].MicroscopeD;
-					widthSx = ptS.X;
-					heightSy = ptS.Y;
+					thirdSx = ptS.X;
+					thirdSy = ptS.Y;
 				}
 				var toOrigin = new Matrix(endRx - beginRx, endRy - beginRy,
-					widthRx - beginRx, heightRy - beginRy, beginRx, beginRy);
+					thirdRx - beginRx, thirdRy - beginRy, beginRx, beginRy);
 				if (!toOrigin.HasInverse64())
 					throw new MatrixNotInvertibleException();
 				var fromOrigin = toOrigin.Invert64();
 				var remap = new Matrix(endSx - beginSx, endSy - beginSy,
-					widthSx - beginSx, heightSy - beginSy, beginSx, beginSy);
+					thirdSx - beginSx, thirdSy - beginSy, beginSx, beginSy);
 				transform.Append(fromOrigin);
 				transform.Append(remap);
 			}
