@@ -433,8 +433,8 @@ namespace Rendario.Applications.Perseus.Project {
 			var tempPos = StagePosition;
 			if (TransformHistory.Count > 0) {
 				var pts = new[] { new System.Windows.Point((double)StagePosition.X, (double)StagePosition.Y) };
-				var tmblMatrix = TransformHistory.Aggregate();
-				tmblMatrix.Transform(pts);
+				var historyTransform = TransformHistory.Aggregate();
+				historyTransform.Transform(pts);
 				tempPos.X = new Rendario.Common.Quantities.Length(pts[0].X);
 				tempPos.Y = new Rendario.Common.Quantities.Length(pts[0].Y);
 			}
