@@ -244,8 +244,8 @@ namespace Rendario.Applications.Perseus.Project
                 {
                     using (var image = Image.FromFile(fullFilePath))
                     {
-                        var bitmap = new RawImage((Bitmap)image);
-                        LargeImage = new LargeRawImage(bitmap);
+                        var rawImage = new RawImage((Bitmap)image);
+                        LargeImage = new LargeRawImage(rawImage);
                     }
                 }
             }
