@@ -258,8 +258,8 @@ namespace Rendario.Applications.Perseus.Project
 
         public override FovRectangle GetVisibleBounds()
         {
-            var x = new Length((double)StagePosition.X, LinearUnit.Meters);
-            var y = new Length((double)StagePosition.Y, LinearUnit.Meters);
+            var x = new Length(StagePosition.X, LinearUnit.Meters);
+            var y = new Length(StagePosition.Y, LinearUnit.Meters);
             return FovRectangleFactory.Create(x, y, HorizontalFieldWidth, VerticalFieldWidth, StagePosition.GetRotation(), LayerRotation);
         }
 
