@@ -47,13 +47,13 @@ namespace Rendario.Applications.Perseus.Project
 			foreach (var detectedGrid in detectedGrids)
 			{
 				var transformedPoints = parentLayer.CreateStageGridMaskFromLayerBasedCollection(detectedGrid.GetTransformedCornersAndCenter());
-				var topLeft = transformedPoints.Take(4).ToArray();
+				var corners = transformedPoints.Take(4).ToArray();
 
 				var matrix = Matrix.Identity;
 				matrix.RotateAt(detectedGrid.RotationAngle.ToRendarioType().RawValue - parentLayer.LayerRotation.RawValue, transformedPoints[4].X, transformedPoints[4].Y);
-				matrix.Transform(topLeft);
+				matrix.Transform(corners);
 
-				var fovRectangle = FovRectangle.FromPointMeters(topLeft);
+				var fovRectangle = FovRectangle.FromPointMeters(corners);
 
 
 				var annotationLayer = new AnnotationLayer
