@@ -85,11 +85,11 @@ namespace Rendario.Applications.Perseus.Project
 			acquisitionParameters.CollectionChanged += acquisitionParameters_CollectionChanged;
 			foreach (var kvp in acquisitionParameters)
 			{
-				var notifyCollectionChanged = kvp.Value as INotifyPropertyChanged;
-				if (notifyCollectionChanged != null)
+				var notifyPropertyChanged = kvp.Value as INotifyPropertyChanged;
+				if (notifyPropertyChanged != null)
 				{
 					var key = kvp.Key;
-					notifyCollectionChanged.PropertyChanged += (o, e1) => AcquisitionParameterPropertyChanged(key, e1.PropertyName);
+					notifyPropertyChanged.PropertyChanged += (o, e1) => AcquisitionParameterPropertyChanged(key, e1.PropertyName);
 				}
 			}
 
@@ -124,11 +124,11 @@ namespace Rendario.Applications.Perseus.Project
 			{
 				foreach (KeyValuePair<string, object> kvp in e.NewItems)
 				{
-					var notifyCollectionChanged = kvp.Value as INotifyPropertyChanged;
-					if (notifyCollectionChanged != null)
+					var notifyPropertyChanged = kvp.Value as INotifyPropertyChanged;
+					if (notifyPropertyChanged != null)
 					{
 						var key = kvp.Key;
-						notifyCollectionChanged.PropertyChanged += (o, e1) => AcquisitionParameterPropertyChanged(key, e1.PropertyName);
+						notifyPropertyChanged.PropertyChanged += (o, e1) => AcquisitionParameterPropertyChanged(key, e1.PropertyName);
 					}
 
 					OnPropertyChanged($"{nameof(AcquisitionParameters)}:{kvp.Key}");
