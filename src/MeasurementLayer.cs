@@ -359,7 +359,7 @@ namespace Rendario.Applications.Perseus.Project
 
 		private void UpdateCanRotate()
 		{
-			CanRotate = Permissions.HasFlag (LayerPermission.UserRotationRelay);
+			CanRotate = Permissions.HasFlag (LayerPermission.Rotate);
 		}
 
 		public void TransformMeasurementPoints (Transform transform)
