@@ -480,13 +480,11 @@ namespace Rendario.Applications.Perseus.Project
             Matrix matPosition = this.HolderDefinition.HolderOffsetMatrix;
             if (this.PluginHolderDefinition != null)
             {
-                var dblMatrix = this.PluginHolderDefinition.HolderOffset;
                 matPosition = DefinitionUtils.CreateMatrix(this.PluginHolderDefinition.HolderOffset);
             }
 
             if (!asDefined)
             {
-                var dblMatrix = this.localCalibrationOffset;
                 Guid? pluginGuid = holderService.CurrentHolderAcquisition?.PluginGuid;
                 if((pluginGuid == activePlugin) && activePlugin != null)
                 {
