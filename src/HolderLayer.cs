@@ -410,9 +410,8 @@ namespace Rendario.Applications.Perseus.Project
 
         public PointLength HolderToStageLength(PointLength location, Angle stageAngle, bool asDefined)
         {
-            Point inPoint = HolderToStage(location, stageAngle, asDefined);
-            PointLength outLocation = new PointLength(inPoint.X, inPoint.Y, LinearUnit.Meters);
-            return outLocation;
+            Point stagePoint = HolderToStage(location, stageAngle, asDefined);
+            return new PointLength(stagePoint.X, stagePoint.Y, LinearUnit.Meters);
         }
 
         private Point HolderToStage(PointLength location, Angle stageAngle, bool asDefined)
@@ -543,9 +542,7 @@ namespace Rendario.Applications.Perseus.Project
                         new Point(initializedFiducials[indx].InitialLocation.X.RawValue, initializedFiducials[indx].InitialLocation.Y.RawValue)));
                 }
 
-                Matrix matInitial = TransformData.CreateMatrix(pointMappings);
-
-                return matInitial;
+                return TransformData.CreateMatrix(pointMappings);
             }
 
             return Matrix.Identity;
