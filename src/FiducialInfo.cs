@@ -30,7 +30,7 @@ namespace Rendario.Applications.Perseus.Project
             get { return MapsServices.GetService<Maps.Plugins.Interfaces.Services.IApplicationService>(); }
         }
 
-        private IHolderDefinitonManager holderDefinitonManager
+        private IHolderDefinitonManager holderDefinitionManager
         {
             get { return MapsServices.GetService<IHolderDefinitonManager>(); }
         }
