@@ -410,9 +410,8 @@ namespace Rendario.Applications.Perseus.Project
 
         public PointLength HolderToStageLength(PointLength location, Angle stageAngle, bool asDefined)
         {
-            Point inPoint = HolderToStage(location, stageAngle, asDefined);
-            PointLength outLocation = new PointLength(inPoint.X, inPoint.Y, LinearUnit.Meters);
-            return outLocation;
+            Point stagePoint = HolderToStage(location, stageAngle, asDefined);
+            return new PointLength(stagePoint.X, stagePoint.Y, LinearUnit.Meters);
         }
 
         private Point HolderToStage(PointLength location, Angle stageAngle, bool asDefined)
@@ -480,13 +479,11 @@ namespace Rendario.Applications.Perseus.Project
             Matrix matPosition = this.HolderDefinition.HolderOffsetMatrix;
             if (this.PluginHolderDefinition != null)
             {
-                var dblMatrix = this.PluginHolderDefinition.HolderOffset;
                 matPosition = DefinitionUtils.CreateMatrix(this.PluginHolderDefinition.HolderOffset);
             }
 
             if (!asDefined)
             {
-                var dblMatrix = this.localCalibrationOffset;
                 Guid? pluginGuid = holderService.CurrentHolderAcquisition?.PluginGuid;
                 if((pluginGuid == activePlugin) && activePlugin != null)
                 {
@@ -545,9 +542,7 @@ namespace Rendario.Applications.Perseus.Project
                         new Point(initializedFiducials[indx].InitialLocation.X.RawValue, initializedFiducials[indx].InitialLocation.Y.RawValue)));
                 }
 
-                Matrix matInitial = TransformData.CreateMatrix(pointMappings);
-
-                return matInitial;
+                return TransformData.CreateMatrix(pointMappings);
             }
 
             return Matrix.Identity;
