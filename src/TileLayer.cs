@@ -879,7 +879,7 @@ namespace Rendario.Applications.Perseus.Project
                     TileLayerMask mask = new TileLayerMask(this);
                     mask.Scale(value / totalHfw);
 
-                    Resize(newColumns, (newRows));
+                    Resize(newColumns, newRows);
 
                     mask.ApplyOnTileLayer(this);
 
@@ -924,7 +924,7 @@ namespace Rendario.Applications.Perseus.Project
                         currentMask.SetTotalWidth(size);
                     }
 
-                    Resize(value, (Rows));
+                    Resize(value, Rows);
 
                     currentMask?.ApplyOnTileLayer(this);
 
@@ -959,7 +959,7 @@ namespace Rendario.Applications.Perseus.Project
                         currentMask.SetTotalHeight(size);
                     }
 
-                    Resize((Columns), value);
+                    Resize(Columns, value);
 
                     currentMask?.ApplyOnTileLayer(this);
 
