@@ -61,7 +61,6 @@ namespace Maps.Plugins.DataTypes
         Resize = 2,
         DragResize = Resize,
         Rotate = 4,
-        UserRotationRelay = Rotate,
         Visible = 8,
         VisibilityAllowed = Visible,
         ContentAllowed = 16,
